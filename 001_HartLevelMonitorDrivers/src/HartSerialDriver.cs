@@ -112,9 +112,10 @@ namespace HartLevelMonitor.Drivers
                         ReadTimeout = SerialPortReadTimeoutMs,
                         WriteTimeout = SerialPortWriteTimeoutMs,
                         DtrEnable = false,
-                        RtsEnable = false,
-                        ParityReplace = 0 // не подменять байты при ошибке чётности на '?' (значение по умолчанию в .NET)
+                        RtsEnable = false
                     };
+                    if (Type.GetType("Mono.Runtime") == null) // Mono's setter throws NotImplementedException
+                        _serialPort.ParityReplace = 0; // не подменять байты при ошибке чётности на '?' (значение по умолчанию в .NET)
 
                     _serialPort.Open();
 

@@ -19,7 +19,7 @@ public static class DeviceConfigSerializer
             Directory.CreateDirectory(dir);
 
         // File.Create overwrites an existing file from the start.
-        await using var stream = File.Create(path);
+        using var stream = File.Create(path);
         await JsonSerializer.SerializeAsync(stream, snapshot, Options);
     }
 
@@ -30,7 +30,7 @@ public static class DeviceConfigSerializer
         if (!File.Exists(path))
             return null;
 
-        await using var stream = File.OpenRead(path);
+        using var stream = File.OpenRead(path);
         return await JsonSerializer.DeserializeAsync<DeviceConfigSnapshot>(stream, Options);
     }
 }

@@ -2,6 +2,7 @@ namespace HartLevelMonitor.Core.Devices
 {
     /// <summary>
     /// Тип оборудования, распознаётся по первым двум байтам ответа на команду 0.
+    /// Members have no explicit values, so reordering them changes the stored numbers.
     /// </summary>
     public enum DeviceKind
     {

@@ -9,8 +9,8 @@ namespace HartLevelMonitor.Core.Devices
     public interface IDeviceDefinition
     {
         /// <summary>
-        /// Kind is the lookup key in DeviceRegistry and must be unique there. The title defaults
-        /// chain: TypeLabel falls back to WindowTitle, which falls back to DisplayName. Overriding
+        /// Kind is the lookup key in DeviceRegistry and must be unique there. The titles chain in
+        /// each implementer: TypeLabel returns WindowTitle, which returns DisplayName. Overriding
         /// WindowTitle therefore also changes TypeLabel. For UrmDeviceDefinition the type label
         /// becomes the full name. UltraBuoyDeviceDefinition overrides TypeLabel back to the short
         /// name.
@@ -25,14 +25,14 @@ namespace HartLevelMonitor.Core.Devices
         /// с <see cref="DisplayName"/>, но для серий УРМ и буйковых уровнемеров
         /// удобнее держать короткое обозначение рядом с расшифровкой.
         /// </summary>
-        string WindowTitle => DisplayName;
+        string WindowTitle { get; }
 
         /// <summary>
         /// Короткая подпись типа оборудования.
         /// По умолчанию совпадает с <see cref="WindowTitle"/>; буйковой
         /// линейке выделено отдельное имя.
         /// </summary>
-        string TypeLabel => WindowTitle;
+        string TypeLabel { get; }
 
         /// <summary>Наименование производителя.</summary>
         string ManufacturerName { get; }

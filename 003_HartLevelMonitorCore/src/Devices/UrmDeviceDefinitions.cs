@@ -32,6 +32,8 @@ namespace HartLevelMonitor.Core.Devices
 
         public string WindowTitle => FullDisplayName;
 
+        public string TypeLabel => WindowTitle;
+
         public string ManufacturerName => "ООО «Пример-Прибор»";
 
         public string? DefaultDcfFileName => null;
@@ -90,6 +92,10 @@ namespace HartLevelMonitor.Core.Devices
         public DeviceKind Kind => DeviceKind.UltraFlex1300;
 
         public string DisplayName => "УЛЬТРАФЛЕКС 1300";
+
+        public string WindowTitle => DisplayName;
+
+        public string TypeLabel => WindowTitle;
 
         public string ManufacturerName => "КРОНЕ-Автоматика";
 

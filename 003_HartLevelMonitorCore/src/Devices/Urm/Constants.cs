@@ -2,26 +2,15 @@ using System;
 
 namespace HartLevelMonitor.Core.Devices.Urm;
 
-public enum UrmAccessLevel : byte
-{
-    None = 0,
-    User = 31,
-    Service = 47,
-    Factory = 63
-}
-
-public enum UrmNegativeFlowMode : byte
-{
-    Absolute = 0,
-    AbsoluteWhenNegative = 1,
-    PositiveOnly = 2
-}
-
 /// <summary>
 /// Поведение выхода DHF3 при отрицательном расходе.
 /// </summary>
 public enum UrmNegativeFlowOutput
 {
+    /// <summary>
+    /// Each value is the byte index inside the mode cell: Frequency reads bits 0–7 and CurrentLoop
+    /// reads bits 8–15. Renumbering these changes which byte is read and written.
+    /// </summary>
     Frequency = 0,
     CurrentLoop = 1
 }

@@ -76,7 +76,7 @@ public static class UrmCurrentLoopCalibrationRules
         b = intercept * OffsetDisplayScale;
         // Extreme inputs can overflow to infinity. Then false is returned, but a and b keep the
         // computed values.
-        return double.IsFinite(a) && double.IsFinite(b);
+        return !double.IsNaN(a) && !double.IsInfinity(a) && !double.IsNaN(b) && !double.IsInfinity(b);
     }
 
     /// <summary>Причина, по которой прибор не примет коэффициенты, либо null.</summary>
@@ -144,5 +144,5 @@ public static class UrmCurrentLoopCalibrationRules
         return truncated >= min && truncated <= max;
     }
 
-    static bool Finite(float value) => float.IsFinite(value);
+    static bool Finite(float value) => !float.IsNaN(value) && !float.IsInfinity(value);
 }

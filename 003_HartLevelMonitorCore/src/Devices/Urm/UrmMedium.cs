@@ -23,17 +23,4 @@ namespace HartLevelMonitor.Core.Devices.Urm
         /// <summary>Выводит только для положительных величин.</summary>
         DirectOnly = 2,
     }
-
-    /// <summary>
-    /// Какой показатель управляет правилом: графический дисплей или частотный выход.
-    /// </summary>
-    public enum UrmNegativeFlowOutput
-    {
-        /// <summary>
-        /// Each value is the byte index inside the mode cell: Display reads bits 0–7 and Frequency
-        /// reads bits 8–15. Renumbering these changes which byte is read and written.
-        /// </summary>
-        Display = 0,
-        Frequency = 1,
-    }
 }

@@ -1,7 +1,7 @@
 namespace HartLevelMonitor.Core.Devices.Urm
 {
     /// <summary>
-    /// Решает, как поведут себя выход в «Частоту» и графический дисплей при
+    /// Решает, как поведут себя выход в «Частоту» и токовая петля при
     /// отрицательном расходе; каждому показателю отведён свой байт ячейки.
     /// </summary>
     public static class UrmNegativeFlowModeRules
@@ -24,7 +24,7 @@ namespace HartLevelMonitor.Core.Devices.Urm
         public static int ListIndex(uint rawByte) => rawByte > 2 ? -1 : (int)rawByte;
 
         /// <summary>
-        /// Example: for cell 0x0201 and Frequency, (0x0201 &gt;&gt; 8) &amp; 0xFF = 2, which gives
+        /// Example: for cell 0x0201 and CurrentLoop, (0x0201 &gt;&gt; 8) &amp; 0xFF = 2, which gives
         /// DirectOnly. A byte above 2 gives null.
         /// </summary>
         public static UrmNegativeFlowMode? Mode(uint cell, UrmNegativeFlowOutput output)
@@ -43,7 +43,7 @@ namespace HartLevelMonitor.Core.Devices.Urm
         {
             var shift = 8 * (int)output;
             // Only the selected byte is cleared and replaced, and the other bytes are kept.
-            // Example: cell 0x0201 with Display set to DirectOnly gives 0x0202.
+            // Example: cell 0x0201 with Frequency set to DirectOnly gives 0x0202.
             return (cell & ~(0xFFu << shift)) | ((uint)mode << shift);
         }
 

@@ -307,6 +307,24 @@ public static class UrmProtocolNodes
         return (ushort)code;
     }
 
+    public static byte[] StartCurrentTest(float milliamps) =>
+        WithUInt32(stackalloc byte[] { 0x03, OutputTestSubgroup, CurrentTestOutput, OutputTestStart }, EncodeLoopCurrent(milliamps));
+
+    public static byte[] StartFrequencyTest(float hertz) =>
+        WithFloat(stackalloc byte[] { 0x03, OutputTestSubgroup, FrequencyTestOutput, OutputTestStart }, hertz);
+
+    public static byte[] StartPulseTest(uint count) =>
+        WithUInt32(stackalloc byte[] { 0x03, OutputTestSubgroup, PulseTestOutput, OutputTestStart }, count);
+
+    public static byte[] StartFlowSimulation(float metersPerSecond) =>
+        WithFloat(stackalloc byte[] { 0x03, OutputTestSubgroup, FlowTestOutput, OutputTestStart }, metersPerSecond);
+
+    public static byte[] WriteDeviceTime(uint unixSeconds) =>
+        WithUInt32(stackalloc byte[] { 0x03, DeviceTimeSubgroup, DeviceTimeWriteAction }, unixSeconds);
+
+    public static byte[] WriteUltrasoundParameter(byte parameter, uint raw) =>
+        WithUInt32(stackalloc byte[] { 0x03, UltrasoundSubgroup, UltrasoundWriteAction, parameter }, raw);
+
     public static byte[] StopCurrentTest() => Build(0x03, OutputTestSubgroup, CurrentTestOutput, OutputTestStop);
 
     public static byte[] StopFlowSimulation() => Build(0x03, OutputTestSubgroup, FlowTestOutput, OutputTestStop);
@@ -330,8 +348,8 @@ public static class UrmProtocolNodes
     /// <summary>Запись уровня логического выхода: <c>03 10 [level]</c>.</summary>
     public static byte[] WriteLogicLevel(UrmLogicLevel level)
     {
-        // Only Normal and Fault are sent; any other value, including the default, throws.
-        if (level is not (UrmLogicLevel.Normal or UrmLogicLevel.Fault))
+        // Only Low and High are sent; any other value, including the default, throws.
+        if (level is not (UrmLogicLevel.Low or UrmLogicLevel.High))
             throw new ArgumentOutOfRangeException(nameof(level), level, "Уровень логического выхода не задан.");
 
         return Build(0x03, LogicOutputSubgroup, (byte)level);
@@ -364,10 +382,10 @@ public static class UrmProtocolNodes
         if (!UrmEchogram.IsValidChannel(channelNumber))
             throw new ArgumentOutOfRangeException(nameof(channelNumber));
 
-        // Each channel takes 80 chunks, Up first and then Down. For example, channel 2 Down starts
+        // Each channel takes 80 chunks, Forward first and then Reverse. For example, channel 2 Reverse starts
         // at 80 + 40 = 120.
         var channel = (channelNumber - 1) * SignalChunksPerTrace * 2;
-        return channel + (direction == UrmEchogramDirection.Up ? 0 : SignalChunksPerTrace);
+        return channel + (direction == UrmEchogramDirection.Forward ? 0 : SignalChunksPerTrace);
     }
 
     public static byte[] ReadSignalChunk(int chunkIndex)
