@@ -31,6 +31,7 @@ public enum HartCommand : byte
     // Общие команды
     WritePrimaryVariableDampingValue = 34,
     ResetConfigurationChangedFlag = 38,
+    PerformSelfTest = 41,
     ReadAdditionalTransmitterStatus = 48,
     ReadAnalogAlarmValues = 140,
     ReadGraphCommand8D = 141,
@@ -45,6 +46,7 @@ public enum HartCommand : byte
 
     // UltraFlex 1300
     ReadDeviceMemory = 251,
+    WriteDeviceMemory = 252,
     WriteLcdParameters = 155,
     ReadLcdParameters = 156,
     TrimNearZone = 154,

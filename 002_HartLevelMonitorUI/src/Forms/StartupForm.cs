@@ -38,9 +38,9 @@ public sealed class StartupForm : Form
 
     public IDeviceDefinition? SelectedDevice { get; private set; }
     /// <summary>
-    /// Falls back to AreaGemini when no device has been chosen yet, for example after Cancel.
+    /// Falls back to Unknown when no device has been chosen yet, for example after Cancel.
     /// </summary>
-    public DeviceKind SelectedDeviceKind => SelectedDevice?.Kind ?? DeviceKind.AreaGemini;
+    public DeviceKind SelectedDeviceKind => SelectedDevice?.Kind ?? DeviceKind.Unknown;
     /// <summary>
     /// Keeps the enum default until a successful login assigns User.
     /// </summary>

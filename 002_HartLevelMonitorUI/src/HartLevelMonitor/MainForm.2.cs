@@ -7,9 +7,7 @@ using System.Windows.Forms.DataVisualization.Charting;
 using HartLevelMonitor.Core;
 using HartLevelMonitor.Core.Devices;
 using HartLevelMonitor.Drivers;
-using HartLevelMonitor.Modules;
 using HartLevelMonitor.UI.Helpers;
-using HartLevelMonitor.UI.Diagnostics;
 
 namespace HartLevelMonitor
 {
@@ -42,7 +40,7 @@ namespace HartLevelMonitor
 
         private object[] LeftPanelRoleItems()
         {
-            if (_deviceModule.Kind != DeviceKind.UltraLevelTransmitter)
+            if (_deviceModule.Kind != DeviceKind.UltraBuoy)
                 return new object[] { "Пользователь", "Сервис" };
 
             return new object[] { "Пользователь", "Калибровка", "Сервис" };
@@ -56,7 +54,7 @@ namespace HartLevelMonitor
         /// </summary>
         private int RoleToComboIndex(UI.Shell.UserRole role)
         {
-            if (_deviceModule.Kind != DeviceKind.UltraLevelTransmitter)
+            if (_deviceModule.Kind != DeviceKind.UltraBuoy)
                 return (int)role;
 
             return role switch
@@ -68,7 +66,7 @@ namespace HartLevelMonitor
 
         private UI.Shell.UserRole? ComboIndexToRole(int index)
         {
-            if (_deviceModule.Kind != DeviceKind.UltraLevelTransmitter)
+            if (_deviceModule.Kind != DeviceKind.UltraBuoy)
             {
                 return index switch
                 {

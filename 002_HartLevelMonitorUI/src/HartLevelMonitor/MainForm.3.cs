@@ -1,8 +1,6 @@
 using HartLevelMonitor.Drivers;
-using Hart;
 using System;
 using System.Text.Json;
-using HartLevelMonitor.Core.Helpers;
 using HartLevelMonitor.UI.Forms;
 using HartLevelMonitor.UI.Controls;
 using HartLevelMonitor.UI.Modules.UltraFlex1300.Controls;

@@ -11,14 +11,10 @@ using System.Windows.Forms;
 using HartLevelMonitor.UI.Controls;
 using System.Windows.Forms.DataVisualization.Charting;
 using HartLevelMonitor.UI;
-using HartLevelMonitor.UI.Devices.UltraBuoy;
 using HartLevelMonitor.UI.Helpers;
 using HartLevelMonitor.UI.Services;
-using HartLevelMonitor.UI.Services.Update;
 using HartLevelMonitor.UI.Shell;
 using HartLevelMonitor.Drivers;
-using HartLevelMonitor.Models;
-using HartLevelMonitor.ViewModels;
 
 namespace HartLevelMonitor;
 
@@ -32,6 +28,7 @@ public partial class MainForm : Form, HartLevelMonitor.UI.Shell.IShellHost
     private readonly UI.Services.AuthenticationService _authService;
 
     private HartSerialDriver? _hartDriver;
+    private HartLevelMonitor.UI.Modules.UltraFlex1300.Services.UltraFlexParameterService? _parameterService;
     private byte[]? _deviceAddress;
     private byte? _lastDeviceStatusCode;
     private ComboBox comboBoxComPorts = null!;
@@ -260,7 +257,7 @@ public partial class MainForm : Form, HartLevelMonitor.UI.Shell.IShellHost
         // The driver must already exist here, which is why the constructor creates it before this
         // call. The device address is passed as a delegate, so the service always sees the address
         // that is current at call time.
-        var parameterService = new HartLevelMonitor.UI.Modules.UltraFlex1300.Services.UltraFlexParameterService(
+        var parameterService = _parameterService = new HartLevelMonitor.UI.Modules.UltraFlex1300.Services.UltraFlexParameterService(
             _hartDriver!,
             () => _deviceAddress);
         // The address and units are read through delegates on every use. The role, in contrast, is
@@ -277,6 +274,16 @@ public partial class MainForm : Form, HartLevelMonitor.UI.Shell.IShellHost
         // Commands from the module are routed through the form's own send path.
         ultraFlex.ConfigureBridge(bridge, (cmd, addr) => SendHartCommandAsync(cmd, addr));
     }
+
+    /// <summary>Basic DCF parameters go through the UltraFlex1300 parameter service; other modules have none.</summary>
+    private Task<object?> ReadBasicParameterAsync(string name) =>
+        _parameterService?.ReadAsync(name) ?? Task.FromResult<object?>(null);
+
+    private Task<object?> ReadBasicParameterSilentAsync(string name) =>
+        _parameterService?.ReadSilentAsync(name) ?? Task.FromResult<object?>(null);
+
+    private Task<bool> WriteBasicParameterAsync(string name, object value) =>
+        _parameterService?.WriteAsync(name, value) ?? Task.FromResult(false);
 
     private void ApplySidePanelWidth() {
         var minSidePanel = Dpi(SidePanelMinWidth);
@@ -482,7 +489,7 @@ public partial class MainForm : Form, HartLevelMonitor.UI.Shell.IShellHost
             Math.Max(Dpi(12), groupBoxDeviceInfo.ClientSize.Width - Dpi(130)),
             groupBoxDeviceInfo.ClientSize.Height - Dpi(30));
         // The handler is async, so the UI thread stays free while the extended info loads.
-        btn.Click += async (_, _) => await OpenExtendedDeviceInfoAsync();
+        btn.Click += async (_, _) => await OnExtendedDeviceInfoClick();
         groupBoxDeviceInfo.Controls.Add(btn);
         btn.BringToFront();
     }

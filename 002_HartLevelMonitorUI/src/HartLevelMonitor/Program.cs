@@ -13,9 +13,6 @@ static class Program
     [STAThread]
     static void Main()
     {
-        // High-DPI awareness MUST be set before any window is created or form initialised.
-        Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
-
         // Custom initialization (ApplicationConfiguration.Initialize() not available for .NET 8)
         ApplicationConfiguration.Initialize();
 
@@ -42,12 +39,37 @@ static class Program
 
     private static void RunApplication()
     {
-        var registry = new DeviceRegistry();
+        var registry = new DeviceRegistry(new IDeviceDefinition[]
+        {
+            new UltraFlex1300DeviceDefinition(),
+            new UrmDeviceDefinition(),
+            new UltraBuoyDeviceDefinition(),
+        });
         var auth = new AuthenticationService(registry);
 
-        // Определяем устройство до конструирования главного окна.
-        IDeviceDefinition device = registry.Get(DeviceKind.ULTRA);
+        // «Файл → Сменить устройство» closes the main window with SwitchToDeviceSelection set,
+        // which brings the device choice back; Cancel there ends the program.
+        bool switchDevice;
+        do
+        {
+            // Определяем устройство до конструирования главного окна.
+            IDeviceDefinition device;
+            UserRole role;
+            using (var startup = new StartupForm(registry))
+            {
+                if (startup.ShowDialog() != DialogResult.OK || startup.SelectedDevice is null)
+                    return;
+                device = startup.SelectedDevice;
+                role = startup.SelectedRole;
+            }
 
+            switchDevice = RunMainWindow(device, role, auth);
+        }
+        while (switchDevice);
+    }
+
+    private static bool RunMainWindow(IDeviceDefinition device, UserRole role, AuthenticationService auth)
+    {
         // Сплэш показываем на фоновом потоке, чтобы он не зависал во время
         // тяжёлой инициализации. Закрывается по событию Shown главного окна.
         //
@@ -60,10 +82,11 @@ static class Program
             // The splash runs its own message loop on a separate thread.
             splash = SplashForm.ShowOnBackgroundThread();
             // The main form is disposed once Application.Run returns.
-            using var mainForm = new MainForm(device, UserRole.User, auth);
+            using var mainForm = new MainForm(device, role, auth);
             // The splash closes when the main window is first displayed.
             mainForm.Shown += (_, _) => splash.RequestClose();
             Application.Run(mainForm);
+            return mainForm.SwitchToDeviceSelection;
         }
         catch
         {
@@ -97,6 +120,5 @@ static class ApplicationConfiguration
         // Text rendering must be chosen before the first window is created; false selects
         // GDI-based TextRenderer drawing.
         Application.SetCompatibleTextRenderingDefault(false);
-        Application.SetHighDpiMode(HighDpiMode.SystemAware);
     }
 }

@@ -222,7 +222,7 @@ public sealed class AuthenticationService
 	private static string HashPassword(string password)
 	{
 		var salt = RandomNumberGenerator.GetBytes(Pbkdf2SaltSize);
-		var hash = Rfc2898DeriveBytes.Pbkdf2(password, salt, Pbkdf2Iterations, HashAlgorithmName.SHA256, Pbkdf2HashSize);
+		var hash = new Rfc2898DeriveBytes(password, salt, Pbkdf2Iterations, HashAlgorithmName.SHA256).GetBytes(Pbkdf2HashSize);
 		// Format: "PBKDF2$<iterations>$<base64 salt>$<base64 hash>", for example
 		// "PBKDF2$100000$...$...". Splitting on '$' gives four parts.
 		return Pbkdf2Prefix
@@ -267,7 +267,7 @@ public sealed class AuthenticationService
 
 			// The derived length follows the stored hash length, so records with a hash size other
 			// than 32 bytes still verify.
-			var actual = Rfc2898DeriveBytes.Pbkdf2(password, salt, iterations, HashAlgorithmName.SHA256, expected.Length);
+			var actual = new Rfc2898DeriveBytes(password, salt, iterations, HashAlgorithmName.SHA256).GetBytes(expected.Length);
 			return CryptographicOperations.FixedTimeEquals(actual, expected);
 		}
 		catch (FormatException)

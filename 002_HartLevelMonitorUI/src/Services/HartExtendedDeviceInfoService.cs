@@ -54,7 +54,7 @@ public sealed class HartExtendedDeviceInfoService
 		var snap = new ExtendedDeviceInfoSnapshot();
 
 		// CMD0
-		var r0 = await SendAsync(HartCommand.ReadShortDeviceInfo, address, null, ct).ConfigureAwait(false);
+		var r0 = await SendAsync(HartCommand.ReadUniqueIdentifier, address, null, ct).ConfigureAwait(false);
 		// Nine bytes cover the indexes used: manufacturer [1], type [2], software [6], hardware
 		// [7].
 		if (r0 is not null && r0.IsSuccess && r0.Data is { Length: >= 9 })
@@ -90,7 +90,7 @@ public sealed class HartExtendedDeviceInfoService
 		}
 
 		// CMD13 Tag + Descriptor + Date
-		var r13 = await SendAsync(HartCommand.ReadTagDescriptorDate, address, null, ct).ConfigureAwait(false);
+		var r13 = await SendAsync(HartCommand.ReadDeviceInfo, address, null, ct).ConfigureAwait(false);
 		// Layout, shared with the write: bytes 0–5 tag, 6–17 descriptor, 18 day, 19 month, 20
 		// year.
 		if (r13 is not null && r13.IsSuccess && r13.Data is { Length: >= 21 })
@@ -110,7 +110,7 @@ public sealed class HartExtendedDeviceInfoService
 		}
 
 		// CMD16 Final Assembly Number
-		var r16 = await SendAsync(HartCommand.ReadFinalAssemblyNumber, address, null, ct).ConfigureAwait(false);
+		var r16 = await SendAsync(HartCommand.ReadOutputInfo, address, null, ct).ConfigureAwait(false);
 		if (r16 is not null && r16.IsSuccess && r16.Data is { Length: >= 3 })
 		{
 			// Big-endian, 3 bytes: 0x01 0x02 0x03 gives 66051.

@@ -46,7 +46,7 @@ namespace HartLevelMonitor.UI.Services
 
                 logAction($"   Команда: {BitConverter.ToString(commandData).Replace("-", " ")}");
 
-                var response = await _hartDriver.SendCommandAsync(HartCommand.ReadApplicationData, _deviceAddress, commandData, 3000);
+                var response = await _hartDriver.SendCommandAsync(HartCommand.ReadWriteDeviceMemory, _deviceAddress, commandData, 3000);
 
                 logAction($"   Ответ получен: Success={response?.IsSuccess}, ResponseCode=0x{response?.ResponseCode:X2}, Length={response?.Data?.Length ?? 0}");
                 if (response?.Data != null)
@@ -104,7 +104,7 @@ namespace HartLevelMonitor.UI.Services
                 Array.Copy(valueBytes, 0, commandData, 4, valueBytes.Length);
 
                 var response = await _hartDriver.SendCommandAsync(
-                    HartCommand.ReadApplicationData,
+                    HartCommand.ReadWriteDeviceMemory,
                     _deviceAddress,
                     commandData,
                     3000);

@@ -64,7 +64,7 @@ namespace HartLevelMonitor.UI.Services
                     try
                     {
                         var response = await driver.SendCommandAsync(
-                            HartCommand.ReadSpecificVariable,
+                            HartCommand.ReadDeviceVariables,
                             deviceAddress,
                             groups[i],
                             2000,

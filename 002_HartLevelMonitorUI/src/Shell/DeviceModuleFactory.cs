@@ -10,7 +10,7 @@ namespace HartLevelMonitor.UI.Shell;
 public static class DeviceModuleFactory
 {
     public static bool IsSupported(DeviceKind kind) =>
-        kind is DeviceKind.UltraFlex1300 or DeviceKind.UrmMeter or DeviceKind.UltraBuoy;
+        kind is DeviceKind.UltraFlex1300 or DeviceKind.Urm or DeviceKind.UltraBuoy;
 
     public static IDeviceModule Create(IDeviceDefinition device)
     {
@@ -25,7 +25,7 @@ public static class DeviceModuleFactory
         return device.Kind switch
         {
             DeviceKind.UltraFlex1300 => new HartLevelMonitor.UI.Modules.UltraFlex1300.UltraFlex1300DeviceModule(device),
-            DeviceKind.UrmMeter => new HartLevelMonitor.UI.Modules.Urm.UrmDeviceModule(device),
+            DeviceKind.Urm => new HartLevelMonitor.UI.Modules.Urm.UrmDeviceModule(device),
             DeviceKind.UltraBuoy => new HartLevelMonitor.UI.Modules.UltraBuoy.UltraBuoyDeviceModule(device),
             _ => throw new NotSupportedException($"Неизвестный тип устройства: {device.Kind}."),
         };

@@ -10,8 +10,8 @@ public interface IDeviceModule : IDisposable
 {
     /// <summary>
     /// Call order per the member summaries: Initialize, then CreateTabs, then
-    /// CreateRightPanelContent. Members with default bodies return null or the Dcf profile, so a
-    /// module overrides only what it changes. Modules are disposable, so whoever holds one must
+    /// CreateRightPanelContent. A module without its own echogram or trend tab returns null for
+    /// their names; the Dcf profile is the usual one. Modules are disposable, so whoever holds one must
     /// dispose it.
     /// </summary>
     DeviceKind Kind { get; }
@@ -24,13 +24,13 @@ public interface IDeviceModule : IDisposable
     void CreateTabs();
 
     /// <summary>Имя вкладки в левой панели с эхограммой. Null — без переключения.</summary>
-    string? LeftPanelEchogramTabName => null;
+    string? LeftPanelEchogramTabName { get; }
 
     /// <summary>Имя вкладки с трендом в левой панели. Null — без переключения.</summary>
-    string? LeftPanelTrendTabName => null;
+    string? LeftPanelTrendTabName { get; }
 
     /// <summary>Профиль правой панели для подключения.</summary>
-    DeviceShellProfile ShellProfile => DeviceShellProfile.Dcf;
+    DeviceShellProfile ShellProfile { get; }
 
     /// <summary>Страницы правой панели и левой панели (эхограмма, калибровка). Вызывается после CreateTabs.</summary>
     void CreateRightPanelContent();

@@ -41,6 +41,10 @@ public sealed class UltraBuoyDeviceModule : IDeviceModule
 
     public DeviceShellProfile ShellProfile => DeviceShellProfile.Placeholder;
 
+    public string? LeftPanelEchogramTabName => null;
+
+    public string? LeftPanelTrendTabName => null;
+
     public void Initialize(IShellHost host)
     {
         _host = host ?? throw new ArgumentNullException(nameof(host));

@@ -123,6 +123,12 @@ namespace HartLevelMonitor.UI.Modules.UltraFlex1300
         /// <summary>Паспорт устройства семьи UltraFlex 1300/2300.</summary>
         public IDeviceDefinition Device { get; }
 
+        public string? LeftPanelEchogramTabName => null;
+
+        public string? LeftPanelTrendTabName => null;
+
+        public DeviceShellProfile ShellProfile => DeviceShellProfile.Dcf;
+
         /// <summary>
         /// Сохраняет хост без создания вкладок и без обращения к TabPage.
         /// </summary>

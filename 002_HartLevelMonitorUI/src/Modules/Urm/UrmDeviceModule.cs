@@ -61,16 +61,16 @@ public sealed class UrmDeviceModule : IDeviceModule
         ArgumentNullException.ThrowIfNull(device);
         // Later code casts Device to UrmDeviceDefinition, so this check is the only guard on that
         // cast. A Urm209 definition of another type would still throw InvalidCastException there.
-        if (device.Kind is not DeviceKind.Urm209)
+        if (device.Kind is not DeviceKind.Urm)
         {
-            throw new ArgumentException($"Ожидался паспорт {DeviceKind.Urm209}, получен {device.Kind}.", nameof(device));
+            throw new ArgumentException($"Ожидался паспорт {DeviceKind.Urm}, получен {device.Kind}.", nameof(device));
         }
 
         Device = device;
     }
 
     /// <inheritdoc />
-    public DeviceKind Kind => DeviceKind.Urm209;
+    public DeviceKind Kind => DeviceKind.Urm;
 
     /// <inheritdoc />
     public IDeviceDefinition Device { get; }

@@ -58,10 +58,10 @@ public sealed class UltraBuoyErrorsTabControl : UserControl
 
         // Groups stack top to bottom in the order they are added. The layout sizes itself, so the
         // scrolling control can reach all of them.
-        layout.Controls.Add(BuildGroup(UltraBuoyErrorGroup.RangeProgramming, "Ошибки введённого диапазона"));
-        layout.Controls.Add(BuildGroup(UltraBuoyErrorGroup.Communication, "Ошибки подключения"));
+        layout.Controls.Add(BuildGroup(UltraBuoyErrorGroup.EnteredRange, "Ошибки введённого диапазона"));
+        layout.Controls.Add(BuildGroup(UltraBuoyErrorGroup.Connection, "Ошибки подключения"));
         layout.Controls.Add(BuildGroup(UltraBuoyErrorGroup.Configuration, "Ошибки конфигурации"));
-        layout.Controls.Add(BuildGroup(UltraBuoyErrorGroup.Hardware, "Системные ошибки"));
+        layout.Controls.Add(BuildGroup(UltraBuoyErrorGroup.System, "Системные ошибки"));
 
         Controls.Add(layout);
     }

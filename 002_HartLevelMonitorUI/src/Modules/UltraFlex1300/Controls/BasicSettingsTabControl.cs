@@ -1000,7 +1000,7 @@ namespace HartLevelMonitor.UI.Modules.UltraFlex1300.Controls
             if (HartDriver == null || !HartDriver.IsConnected || DeviceAddress == null) return null;
             try
             {
-                var resp = await HartDriver.SendCommandAsync(HartCommand.ReadCommand15, DeviceAddress);
+                var resp = await HartDriver.SendCommandAsync(HartCommand.ReadAlarmAndRange, DeviceAddress);
                 // Only the first data byte is used. An empty or missing payload counts as no
                 // selection.
                 return resp != null && resp.Data != null && resp.Data.Length >= 1 ? resp.Data[0] : null;

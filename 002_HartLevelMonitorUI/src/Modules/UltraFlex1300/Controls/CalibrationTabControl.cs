@@ -1289,7 +1289,7 @@ namespace HartLevelMonitor.UI.Modules.UltraFlex1300.Controls
             {
                 // The current is sent as four big-endian float bytes in mA, with the same 5000 ms
                 // timeout.
-                var response = await HartDriver.SendCommandAsync(HartCommand.SetOutputCurrent, DeviceAddress,
+                var response = await HartDriver.SendCommandAsync(HartCommand.FixedCurrentMode, DeviceAddress,
                     FloatToHartBytes(currentValue), 5000, CancellationToken.None);
 
                 if (response != null && response.IsSuccess)

@@ -629,7 +629,7 @@ namespace HartLevelMonitor.UI.Modules.UltraFlex1300.Controls
                             return;
                         }
                         
-                        var response = await HartDriver.SendCommandAsync(HartCommand.DownloadMemory, DeviceAddress, payload, 2000);
+                        var response = await HartDriver.SendCommandAsync(HartCommand.ReadWriteDeviceMemory, DeviceAddress, payload, 2000);
 
                         // The code is stored before the success check, so a failed row keeps the
                         // device's code. No response is stored as 0xFF. PopulateMemoryGrid shows
@@ -764,7 +764,7 @@ namespace HartLevelMonitor.UI.Modules.UltraFlex1300.Controls
                         payload[6] = (byte)(param.Size & 0xFF); // Размер параметра
 
                         // Отправляем команду для чтения параметра (Command#251)
-                        var response = await HartDriver.SendCommandAsync(HartCommand.DownloadMemory, DeviceAddress, payload, 2000);
+                        var response = await HartDriver.SendCommandAsync(HartCommand.ReadWriteDeviceMemory, DeviceAddress, payload, 2000);
 
                         if (response != null && response.IsSuccess && response.Data != null && response.Data.Length > 4)
                         {
@@ -930,7 +930,7 @@ namespace HartLevelMonitor.UI.Modules.UltraFlex1300.Controls
                         AppendLog($"📝 Запись '{param.Name}': {valueStr} (hex: {BitConverter.ToString(writeData).Replace("-", " ")})");
                         
                         // Отправляем команду для записи параметра (Command#252)
-                        var response = await HartDriver.SendCommandAsync(HartCommand.UploadMemory, DeviceAddress, payload, 3000);
+                        var response = await HartDriver.SendCommandAsync(HartCommand.WriteDeviceMemory, DeviceAddress, payload, 3000);
 
                         // Success is judged from IsSuccess alone; the reply data is not examined.
                         if (response != null && response.IsSuccess)

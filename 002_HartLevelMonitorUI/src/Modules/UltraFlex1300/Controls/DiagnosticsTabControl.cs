@@ -103,7 +103,7 @@ namespace HartLevelMonitor.UI.Modules.UltraFlex1300.Controls
                 // At 5000 ms, the self-test has the longest timeout in the sequence; the status
                 // request uses 2000 ms and memory reads use 1000 ms.
                 var testResponse = await HartDriver.SendCommandAsync(
-                    HartCommand.TestDevice, DeviceAddress, null, 5000);
+                    HartCommand.PerformSelfTest, DeviceAddress, null, 5000);
 
                 // A null response or null data counts as no reply. Data of length zero is reported
                 // separately, and only the first byte is inspected.
@@ -137,7 +137,7 @@ namespace HartLevelMonitor.UI.Modules.UltraFlex1300.Controls
                 AppendDiagnosticsLog("📊 Команда #48: Расширенный статус устройства");
                 AppendDiagnosticsLog("───────────────────────────────────────────────────────");
                 var expandedStatusResponse = await HartDriver.SendCommandAsync(
-                    HartCommand.ReadDeviceExpandedStatus, DeviceAddress, null, 2000);
+                    HartCommand.ReadAdditionalTransmitterStatus, DeviceAddress, null, 2000);
 
                 // Fewer than four bytes falls through to the else branch. It shows the driver's
                 // error description, or a fallback text when there is no response at all.
@@ -290,7 +290,7 @@ namespace HartLevelMonitor.UI.Modules.UltraFlex1300.Controls
             try
             {
                 var payload = new byte[7] { 0x00, 0x55, 0x14, addrHigh, addrMid, addrLow, 2 };
-                var response = await HartDriver.SendCommandAsync(HartCommand.MemoryCommand, DeviceAddress, payload, 1000);
+                var response = await HartDriver.SendCommandAsync(HartCommand.ReadWriteDeviceMemory, DeviceAddress, payload, 1000);
 
                 // The value starts at offset 4 of the reply data, so at least 4 + 2 = 6 bytes are
                 // required.
@@ -321,7 +321,7 @@ namespace HartLevelMonitor.UI.Modules.UltraFlex1300.Controls
             try
             {
                 var payload = new byte[7] { 0x00, 0x55, 0x14, addrHigh, addrMid, addrLow, 4 };
-                var response = await HartDriver.SendCommandAsync(HartCommand.MemoryCommand, DeviceAddress, payload, 1000);
+                var response = await HartDriver.SendCommandAsync(HartCommand.ReadWriteDeviceMemory, DeviceAddress, payload, 1000);
 
                 // The value starts at offset 4, so at least 4 + 4 = 8 bytes are required.
                 if (response != null && response.IsSuccess && response.Data != null && response.Data.Length >= 8)

@@ -545,7 +545,7 @@ namespace HartLevelMonitor.UI.Modules.UltraFlex1300.Controls
             try
             {
                 HartResponse? response = await HartDriver.SendCommandAsync(
-                    HartLevelMonitor.Core.HartCommand.READ_LCD_PARAMETERS,
+                    HartLevelMonitor.Core.HartCommand.ReadLcdParameters,
                     DeviceAddress,
                     null,
                     3000);
@@ -676,7 +676,7 @@ namespace HartLevelMonitor.UI.Modules.UltraFlex1300.Controls
                 AppendLog("Отправка команды 0x9B (запись параметров дисплея)...");
 
                 var response = await HartDriver.SendCommandAsync(
-                    HartLevelMonitor.Core.HartCommand.WRITE_LCD_PARAMETERS,
+                    HartLevelMonitor.Core.HartCommand.WriteLcdParameters,
                     DeviceAddress,
                     lcdData,
                     3000);
@@ -744,7 +744,7 @@ namespace HartLevelMonitor.UI.Modules.UltraFlex1300.Controls
                 AppendLog("Отправка команды 0x9C для проверки...");
 
                 var response = await HartDriver!.SendCommandAsync(
-                    HartLevelMonitor.Core.HartCommand.READ_LCD_PARAMETERS,
+                    HartLevelMonitor.Core.HartCommand.ReadLcdParameters,
                     DeviceAddress,
                     null,
                     3000);

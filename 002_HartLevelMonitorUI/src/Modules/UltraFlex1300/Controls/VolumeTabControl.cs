@@ -891,7 +891,7 @@ namespace HartLevelMonitor.UI.Modules.UltraFlex1300.Controls
                 if (tankType == 0)
                 {
                     AppendLog("📖 Чтение размера таблицы (команда 0x87)...");
-                    var sizeResponse = await HartDriver.SendCommandAsync(HartCommand.ReadTableSize, DeviceAddress, null);
+                    var sizeResponse = await HartDriver.SendCommandAsync(HartCommand.ReadStrappingTableSize, DeviceAddress, null);
                     
                     // This default of 2 matches the text box's initial text. If 0x87 fails, up to
                     // two rows are still requested while the text box keeps whatever it showed
@@ -937,7 +937,7 @@ namespace HartLevelMonitor.UI.Modules.UltraFlex1300.Controls
                     for (int i = 0; i < Math.Min(tableSize, (byte)10); i++)
                     {
                         var rowIndex = new byte[] { (byte)i };
-                        var response = await HartDriver.SendCommandAsync(HartCommand.ReadStrappingTable, DeviceAddress, rowIndex);
+                        var response = await HartDriver.SendCommandAsync(HartCommand.ReadStrappingRow, DeviceAddress, rowIndex);
                         
                         if (response != null && response.IsSuccess && response.Data != null)
                         {
@@ -1238,7 +1238,7 @@ namespace HartLevelMonitor.UI.Modules.UltraFlex1300.Controls
             AppendLog($"📝 Запись размера таблицы (команда 0x86): {tableSize}...");
             // The size goes first. If it is rejected, no rows are sent.
             var sizeResponse = await HartDriver.SendCommandAsync(
-                HartCommand.WriteTableSize, 
+                HartCommand.WriteStrappingTableSize, 
                 DeviceAddress, 
                 new byte[] { (byte)tableSize }
             );
@@ -1287,7 +1287,7 @@ namespace HartLevelMonitor.UI.Modules.UltraFlex1300.Controls
                 rowData[6] = volumeCode;
                 Array.Copy(ToBigEndian(volInDevUnits), 0, rowData, 7, 4);
 
-                var response = await HartDriver.SendCommandAsync(HartCommand.WriteStrappingTable, DeviceAddress, rowData);
+                var response = await HartDriver.SendCommandAsync(HartCommand.WriteStrappingRow, DeviceAddress, rowData);
 
                 // Points are numbered from 1 in the log while the index byte sent starts at 0.
                 if (response?.IsSuccess == true)

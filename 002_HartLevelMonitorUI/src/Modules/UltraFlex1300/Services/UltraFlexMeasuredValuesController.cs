@@ -140,7 +140,7 @@ public sealed class UltraFlexMeasuredValuesController
                 _lengthParameterValuesInMeters.Remove(key);
             }
 
-            var pvResponse = await _sendHartCommand(HartCommand.ReadPVCurrentAndPercent, address);
+            var pvResponse = await _sendHartCommand(HartCommand.ReadPrimaryVariable, address);
             if (pvResponse is { IsSuccess: true, Data.Length: >= 5 })
             {
                 var pvValue = pvResponse.ParsePrimaryVariable();
@@ -160,7 +160,7 @@ public sealed class UltraFlexMeasuredValuesController
                 }
             }
 
-            var outputResponse = await _sendHartCommand(HartCommand.ReadCurrentAndPercentOfRange, address);
+            var outputResponse = await _sendHartCommand(HartCommand.ReadCurrentAndPercent, address);
             if (outputResponse is { IsSuccess: true, Data: not null })
             {
                 var output = outputResponse.ParseCurrentAndPercent();

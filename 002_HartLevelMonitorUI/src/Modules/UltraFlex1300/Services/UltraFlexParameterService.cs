@@ -191,7 +191,7 @@ namespace HartLevelMonitor.UI.Modules.UltraFlex1300.Services
                 Array.Copy(valueBytes, 0, cmdData, 7, valueBytes.Length);
 
                 var response = await _driver.SendCommandAsync(
-                    (HartCommand)252,
+                    HartCommand.WriteDeviceMemory,
                     deviceAddress,
                     cmdData,
                     3000

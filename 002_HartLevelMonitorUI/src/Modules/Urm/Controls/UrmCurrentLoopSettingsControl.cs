@@ -35,7 +35,7 @@ namespace HartLevelMonitor.UI.Modules.Urm.Controls
             }
 
             // IsDisposed сразу после await: экран могли закрыть за время чтения.
-            UrmOperationResult<UrmCurrentLoopScale>? result = await ExchangeReadAsync(
+            UrmOperationResult<UrmCurrentLoopScale>? result = await ExchangeReadAsync<UrmOperationResult<UrmCurrentLoopScale>, UrmSettingsStep<UrmCurrentLoopSlot>>(
                     (progress, ct) => service.ReadAsync(progress, ct),
                     ApplyIncoming)
                 .ConfigureAwait(true);
@@ -83,7 +83,7 @@ namespace HartLevelMonitor.UI.Modules.Urm.Controls
                 return;
             }
 
-            UrmOperationResult? result = await ExchangeWriteAsync(
+            UrmOperationResult? result = await ExchangeWriteAsync<UrmSettingsStep<UrmCurrentLoopSlot>>(
                     (progress, ct) => service.WriteAsync(maximum, averaging, mode, progress, ct))
                 .ConfigureAwait(true);
 
@@ -151,6 +151,12 @@ namespace HartLevelMonitor.UI.Modules.Urm.Controls
                     _modeBox.BackColor = AppTheme.ReadValueBackground;
                     break;
             }
+        }
+
+        private bool TryGetMode(out UrmNegativeFlowMode mode)
+        {
+            mode = (UrmNegativeFlowMode)Math.Max(0, _modeBox.SelectedIndex);
+            return _modeBox.SelectedIndex >= 0;
         }
     }
 }

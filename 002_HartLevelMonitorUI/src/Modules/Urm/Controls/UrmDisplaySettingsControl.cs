@@ -37,7 +37,7 @@ public sealed class UrmDisplaySettingsControl : UrmOutputSettingsControl
         var service = RequireService(_getService, "Дисплей");
         if (service is null) return;
 
-        var result = await ExchangeReadAsync(
+        var result = await ExchangeReadAsync<UrmOperationResult<UrmDisplaySwitch>, UrmSettingsStep<UrmDisplaySlot>>(
             (p, ct) => service.ReadDisplayAsync(p, ct),
             ApplyIncoming,
             () => ShowObserved(_hartLabel, "включён"))
@@ -74,7 +74,7 @@ public sealed class UrmDisplaySettingsControl : UrmOutputSettingsControl
         // The checkbox is read before the await, so the write uses the state at the time of the
         // click.
         var enabled = _displayBox.Checked;
-        var result = await ExchangeWriteAsync((progress, ct) =>
+        var result = await ExchangeWriteAsync<UrmSettingsStep<UrmDisplaySlot>>((progress, ct) =>
             service.WriteDisplayAsync(enabled, onTime, progress, ct)).ConfigureAwait(true);
 
         // The control may be disposed during the await. A null result ends with no log line.
@@ -101,7 +101,7 @@ public sealed class UrmDisplaySettingsControl : UrmOutputSettingsControl
 
         switch (slot)
         {
-            case UrmDisplaySlot.Services:
+            case UrmDisplaySlot.DisplayAndLoop:
                 // A missing flag shows the display as off.
                 _displayBox.Checked = step.Flag ?? false;
                 // The current loop counts as on only when Whole is exactly 1. Null or any other

@@ -19,6 +19,8 @@ internal sealed class UrmEchogramChannelView : UserControl
     private const string ForwardTriggerSeries = "forwardTrigger";
     private const string ReverseTriggerSeries = "reverseTrigger";
     private const string Placeholder = "-";
+    public const int ChannelsCount = UrmEchogram.ChannelCount;
+
     private const int MetricColumns = 4;
 
     /// <summary>

@@ -550,11 +550,11 @@ public sealed class UrmErrorsTabControl : BaseTabControl
 
     private static string GroupTitle(UrmErrorGroup group) => group switch
     {
-        UrmErrorGroup.QualityIndicators => "Ошибки качества сигнала",
-        UrmErrorGroup.SensorStatus => "Ошибки состояния сенсоров",
-        UrmErrorGroup.AmbientStatus => "Ошибки состояния измерительной среды",
-        UrmErrorGroup.DeviceSettings => "Ошибки настроек устройства",
-        UrmErrorGroup.SystemIssues => "Системные и аппаратные ошибки",
+        UrmErrorGroup.SignalQuality => "Ошибки качества сигнала",
+        UrmErrorGroup.Sensors => "Ошибки состояния сенсоров",
+        UrmErrorGroup.Medium => "Ошибки состояния измерительной среды",
+        UrmErrorGroup.Settings => "Ошибки настроек устройства",
+        UrmErrorGroup.SystemHardware => "Системные и аппаратные ошибки",
         _ => group.ToString(),
     };
 

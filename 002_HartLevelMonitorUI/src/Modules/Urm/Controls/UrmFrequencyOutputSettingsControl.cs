@@ -137,11 +137,11 @@ public sealed class UrmFrequencyOutputSettingsControl : UrmOutputSettingsControl
     {
         switch (step.Slot)
         {
-            case UrmFrequencySlot.Fmax:
+            case UrmFrequencySlot.MaximumHertz:
                 // A slot that arrives without a value shows 0.
                 ShowIncoming(_fmaxBox, FormatInt(step.Whole.GetValueOrDefault()));
                 break;
-            case UrmFrequencySlot.Averaging:
+            case UrmFrequencySlot.AveragingTime:
                 ShowIncoming(_averagingBox, FormatInt(step.Whole.GetValueOrDefault()));
                 break;
             case UrmFrequencySlot.Maximum:
@@ -150,7 +150,7 @@ public sealed class UrmFrequencyOutputSettingsControl : UrmOutputSettingsControl
             case UrmFrequencySlot.Quantity:
                 _scaleCaption.Text = UrmOutputQuantity.ScaleCaption(step.Whole.GetValueOrDefault());
                 break;
-            case UrmFrequencySlot.Enabled:
+            case UrmFrequencySlot.OutputSwitch:
                 _enabledBox.Checked = step.Flag.GetValueOrDefault();
                 break;
             case UrmFrequencySlot.NegativeFlow:
@@ -160,5 +160,11 @@ public sealed class UrmFrequencyOutputSettingsControl : UrmOutputSettingsControl
                 _modeBox.BackColor = Helpers.AppTheme.ReadValueBackground;
                 break;
         }
+    }
+
+    private bool TryGetMode(out UrmNegativeFlowMode mode)
+    {
+        mode = (UrmNegativeFlowMode)Math.Max(0, _modeBox.SelectedIndex);
+        return _modeBox.SelectedIndex >= 0;
     }
 }

@@ -3,6 +3,7 @@ using System.Globalization;
 using System.Text;
 using HartLevelMonitor.Core.Devices.Urm;
 using HartLevelMonitor.UI.Helpers;
+using HartLevelMonitor.UI.Modules.Urm.Services;
 
 namespace HartLevelMonitor.UI.Modules.Urm.Controls;
 

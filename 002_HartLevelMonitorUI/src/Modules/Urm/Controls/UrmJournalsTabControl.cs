@@ -55,7 +55,7 @@ public sealed class UrmJournalsTabControl : BaseTabControl
     /// <summary>
     /// Starts as Operator, so the erase buttons stay hidden until SetRole passes Service.
     /// </summary>
-    private UserRole _role = UserRole.Operator;
+    private UserRole _role = UserRole.User;
 
     /// <param name="recorder">Накопитель журналов — программная часть УРМ-200.</param>
     /// <param name="archiveReader">Чтение и стирание журналов прибора по кабелю.</param>

@@ -37,7 +37,7 @@ public sealed partial class UrmLogicOutputSettingsControl : UrmOutputSettingsCon
             return;
         }
 
-        var result = await ExchangeReadAsync(
+        var result = await ExchangeReadAsync<UrmOperationResult<UrmLogicOutputSwitch>, UrmSettingsStep<UrmLogicSlot>>(
             (progress, ct) => service.ReadLogicAsync(progress, ct),
             ApplyIncoming).ConfigureAwait(true);
 
@@ -72,7 +72,7 @@ public sealed partial class UrmLogicOutputSettingsControl : UrmOutputSettingsCon
 
         // Captured before the await, so the value logged is the same value that was sent.
         var enabled = _enabledBox.Checked;
-        var result = await ExchangeWriteAsync((progress, ct) =>
+        var result = await ExchangeWriteAsync<UrmSettingsStep<UrmLogicSlot>>((progress, ct) =>
             service.WriteLogicAsync(enabled, level, progress, ct)).ConfigureAwait(true);
 
         if (IsDisposed || result is null)
@@ -95,7 +95,7 @@ public sealed partial class UrmLogicOutputSettingsControl : UrmOutputSettingsCon
     {
         switch (step.Slot)
         {
-            case UrmLogicSlot.Enabled:
+            case UrmLogicSlot.OutputSwitch:
                 // A missing flag is shown as disabled.
                 _enabledBox.Checked = step.Flag ?? false;
                 break;
@@ -110,9 +110,15 @@ public sealed partial class UrmLogicOutputSettingsControl : UrmOutputSettingsCon
     private void ShowLevel(UrmLogicLevel level)
     {
         _showing = true;
-        _logic0Box.Checked = level == UrmLogicLevel.Zero;
-        _logic1Box.Checked = level == UrmLogicLevel.One;
+        _logic0Box.Checked = level == UrmLogicLevel.Low;
+        _logic1Box.Checked = level == UrmLogicLevel.High;
         _showing = false;
+    }
+
+    private bool TryGetLevel(out UrmLogicLevel level)
+    {
+        level = _logic0Box.Checked ? UrmLogicLevel.Low : _logic1Box.Checked ? UrmLogicLevel.High : UrmLogicLevel.Undefined;
+        return level != UrmLogicLevel.Undefined;
     }
 
     private void BindExclusive(CheckBox first, CheckBox second)
@@ -135,8 +141,8 @@ public sealed partial class UrmLogicOutputSettingsControl : UrmOutputSettingsCon
 
     private static string LevelText(UrmLogicLevel level) => level switch
     {
-        UrmLogicLevel.Zero => "логический 0",
-        UrmLogicLevel.One => "логическая 1",
+        UrmLogicLevel.Low => "логический 0",
+        UrmLogicLevel.High => "логическая 1",
         _ => "не задан",
     };
 }

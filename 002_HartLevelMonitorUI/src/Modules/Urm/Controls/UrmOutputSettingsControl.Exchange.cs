@@ -1,6 +1,5 @@
 using System.Globalization;
 using System.Windows.Forms;
-using HartLevelMonitor.Core.Hart.Services;
 using HartLevelMonitor.UI.Helpers;
 using HartLevelMonitor.UI.Modules.Urm.Services;
 

@@ -1,6 +1,5 @@
 using System.Drawing;
 using System.Windows.Forms;
-using HartLevelMonitor.Core.Hart.Transport;
 using HartLevelMonitor.UI.Controls;
 using HartLevelMonitor.UI.Helpers;
 using HartLevelMonitor.UI.Modules.Urm.Services;

@@ -43,7 +43,7 @@ public sealed class UrmPulseOutputSettingsControl : UrmOutputSettingsControl
 
         // ConfigureAwait(true) resumes on the UI thread, which the field and log updates below
         // require.
-        UrmOperationResult<UrmPulseOutputSettings>? result = await ExchangeReadAsync(
+        UrmOperationResult<UrmPulseOutputSettings>? result = await ExchangeReadAsync<UrmOperationResult<UrmPulseOutputSettings>, UrmSettingsStep<UrmPulseSlot>>(
             (progress, ct) => service.ReadAsync(progress, ct),
             ApplyIncoming).ConfigureAwait(true);
         // The control may be disposed while the exchange is awaited. A null result returns without
@@ -95,7 +95,7 @@ public sealed class UrmPulseOutputSettingsControl : UrmOutputSettingsControl
         // The checkbox state is captured before the await, so the value written is the one at the
         // moment of the click.
         bool enabled = _enabledBox.Checked;
-        UrmOperationResult? result = await ExchangeWriteAsync(
+        UrmOperationResult? result = await ExchangeWriteAsync<UrmSettingsStep<UrmPulseSlot>>(
             (progress, ct) => service.WriteAsync(weight, update, pulse, pause, enabled, progress, ct)).ConfigureAwait(true);
         if (IsDisposed || result == null)
         {
@@ -160,7 +160,7 @@ public sealed class UrmPulseOutputSettingsControl : UrmOutputSettingsControl
             case UrmPulseSlot.Unit:
                 ShowWeightCaption(step.Whole.GetValueOrDefault());
                 break;
-            case UrmPulseSlot.Enabled:
+            case UrmPulseSlot.Output:
                 _enabledBox.Checked = step.Flag.GetValueOrDefault();
                 break;
         }

@@ -113,7 +113,7 @@ public sealed class UrmServiceSettingsControl : UrmOutputSettingsControl
         }
 
         // ApplyIncoming fills the fields as each answer arrives, before the whole read completes.
-        UrmOperationResult<UrmServiceSettings>? result = await ExchangeReadAsync(
+        UrmOperationResult<UrmServiceSettings>? result = await ExchangeReadAsync<UrmOperationResult<UrmServiceSettings>, UrmServiceProgress>(
             (progress, ct) => service.ReadAsync(progress, ct),
             ApplyIncoming).ConfigureAwait(true);
 
@@ -151,7 +151,7 @@ public sealed class UrmServiceSettingsControl : UrmOutputSettingsControl
             return;
         }
 
-        UrmOperationResult? result = await ExchangeWriteAsync(
+        UrmOperationResult? result = await ExchangeWriteAsync<UrmServiceProgress>(
             (progress, ct) => service.WriteAsync(settings, progress, ct)).ConfigureAwait(true);
 
         if (IsDisposed || result == null)

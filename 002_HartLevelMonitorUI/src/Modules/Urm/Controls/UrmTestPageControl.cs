@@ -26,7 +26,7 @@ internal abstract class UrmTestPageControl : UrmOutputSettingsControl
         _title = title;
         // Without a coordinator, a start waits on nothing.
         _waitOthers = waitOthers ?? (static () => Task.CompletedTask);
-        _toggle = AddToolbarButton("Запустить", accent: true);
+        _toggle = AddToolbarButton("Запустить", requiresConnection: true);
         _toggle.Click += async (_, _) => await ToggleAsync();
     }
 

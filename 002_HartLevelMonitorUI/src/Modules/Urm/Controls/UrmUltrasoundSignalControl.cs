@@ -62,10 +62,10 @@ public sealed class UrmUltrasoundSignalControl : UrmOutputSettingsControl
         UseBody(content);
 
         // Each button confirms with the user before it talks to the device.
-        AddToolbarButton("Поиск сигнала", run: true).Click += async (_, _) => await SearchAsync();
-        AddToolbarButton("Калибровка нуля", run: true).Click += async (_, _) => await CalibrateZeroAsync();
+        AddToolbarButton("Поиск сигнала", requiresConnection: true).Click += async (_, _) => await SearchAsync();
+        AddToolbarButton("Калибровка нуля", requiresConnection: true).Click += async (_, _) => await CalibrateZeroAsync();
         _standardMenu = CreateStandardMenu();
-        Button standard = AddToolbarButton("Стандартные настройки", run: true);
+        Button standard = AddToolbarButton("Стандартные настройки", requiresConnection: true);
         // The menu opens directly below the button, aligned to its left edge.
         standard.Click += (_, _) => _standardMenu.Show(standard, new(0, standard.Height));
     }
@@ -95,7 +95,7 @@ public sealed class UrmUltrasoundSignalControl : UrmOutputSettingsControl
             return;
         }
 
-        UrmOperationResult<UrmUltrasoundSignalReadout> result = await ExchangeReadAsync(
+        UrmOperationResult<UrmUltrasoundSignalReadout> result = await ExchangeReadAsync<UrmOperationResult<UrmUltrasoundSignalReadout>, UrmUltrasoundProgress>(
             (progress, ct) => service.ReadAsync(progress, ct),
             ApplyIncoming).ConfigureAwait(true);
         // The panel can be disposed while the exchange is in flight. A null result ends the call
@@ -132,7 +132,7 @@ public sealed class UrmUltrasoundSignalControl : UrmOutputSettingsControl
             return;
         }
 
-        UrmOperationResult result = await ExchangeWriteAsync(
+        UrmOperationResult result = await ExchangeWriteAsync<UrmUltrasoundProgress>(
             (progress, ct) => service.WriteAsync(settings, progress, ct)).ConfigureAwait(true);
         if (IsDisposed || result is null)
         {
@@ -223,7 +223,7 @@ public sealed class UrmUltrasoundSignalControl : UrmOutputSettingsControl
             return;
         }
 
-        UrmOperationResult<UrmUltrasoundSignalReadout> result = await ExchangeReadAsync(
+        UrmOperationResult<UrmUltrasoundSignalReadout> result = await ExchangeReadAsync<UrmOperationResult<UrmUltrasoundSignalReadout>, UrmUltrasoundProgress>(
             (progress, ct) => service.LoadStandardAsync(progress, ct),
             ApplyIncoming).ConfigureAwait(true);
         if (IsDisposed || result is null)

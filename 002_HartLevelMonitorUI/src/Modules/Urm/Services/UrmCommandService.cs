@@ -295,7 +295,7 @@ namespace HartLevelMonitor.UI.Modules.Urm.Services
                     address,
                     data,
                     timeoutMs: 3000,
-                    ct: cancellationToken).ConfigureAwait(false);
+                    cancellationToken: cancellationToken).ConfigureAwait(false);
 
                 if (response == null)
                     return UrmCommandResult.Fail($"Таймаут ответа на команду {command}.");

@@ -112,18 +112,18 @@ namespace HartLevelMonitor.UI.Modules.Urm.Services
 
             var quantity = await _exchange.ReadCellAsync(
                 QuantityCell, cancellationToken).ConfigureAwait(false);
-            cursor.Show(UrmCurrentLoopSlot.Quantity, quantity: quantity);
+            cursor.Show(UrmCurrentLoopSlot.Quantity, whole: quantity);
 
             var averaging = await _exchange.ReadCellAsync(
                 AveragingCell, cancellationToken).ConfigureAwait(false);
-            cursor.Show(UrmCurrentLoopSlot.Averaging, quantity: averaging);
+            cursor.Show(UrmCurrentLoopSlot.Averaging, whole: averaging);
 
             var packed = await _exchange.ReadCellAsync(
                 ModeCell, cancellationToken).ConfigureAwait(false);
             var negativeFlow = UrmNegativeFlowModeRules.Mode(packed, UrmNegativeFlowOutput.CurrentLoop);
             // The negative-flow slot displays bits 8–15 of cell 28, e.g. 0x0203 shows 2. The mode
             // itself is decoded separately above.
-            cursor.Show(UrmCurrentLoopSlot.NegativeFlow, quantity: (packed >> 8) & 0xFF);
+            cursor.Show(UrmCurrentLoopSlot.NegativeFlow, whole: (packed >> 8) & 0xFF);
 
             return new UrmCurrentLoopScale(maximum, quantity, averaging, negativeFlow);
         }

@@ -58,7 +58,7 @@ public sealed class UrmDeviceDataService
                     .ConfigureAwait(false);
                 string serial = UrmDeviceDataCodec.ParseSerialNumber(serialReply);
                 byte[] firmwareReply = await ReadPassportStringAsync(
-                        UrmPassportString.FirmwareVersion, ct)
+                        UrmPassportString.FirmwareRevision, ct)
                     .ConfigureAwait(false);
                 string firmware = UrmDeviceDataCodec.ParseRevision(firmwareReply);
                 byte[] softwareReply = await ReadPassportStringAsync(
@@ -214,7 +214,7 @@ public sealed class UrmDeviceDataService
     {
         // Both attempts read TdcVersionMain. An empty or whitespace reply triggers exactly one
         // repeat.
-        string first = await ReadRevisionAsync(UrmPassportString.TdcVersionMain, ct)
+        string first = await ReadRevisionAsync(UrmPassportString.TdcVersion, ct)
             .ConfigureAwait(false);
         if (!string.IsNullOrWhiteSpace(first))
         {
@@ -222,7 +222,7 @@ public sealed class UrmDeviceDataService
         }
 
         // The second answer is returned as is, even if it is empty again.
-        return await ReadRevisionAsync(UrmPassportString.TdcVersionMain, ct)
+        return await ReadRevisionAsync(UrmPassportString.TdcVersion, ct)
             .ConfigureAwait(false);
     }
 

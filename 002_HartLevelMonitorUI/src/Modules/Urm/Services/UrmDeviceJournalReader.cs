@@ -133,7 +133,7 @@ public sealed class UrmDeviceJournalReader : IUrmDeviceJournalReader
             {
                 UrmJournalResetStatus.Ok =>
                     UrmOperationResult.Ok($"{title}: журнал в приборе очищен."),
-                UrmJournalResetStatus.Forbidden => UrmOperationResult.Fail(
+                UrmJournalResetStatus.AccessDenied => UrmOperationResult.Fail(
                     $"{title}: прибор отказал в сбросе - нет прав у текущей роли."),
                 _ => UrmOperationResult.Fail(
                     $"{title}: прибор сообщил об ошибке сброса.")

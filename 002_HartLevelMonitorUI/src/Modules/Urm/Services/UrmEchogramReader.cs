@@ -114,10 +114,10 @@ public sealed class UrmEchogramReader : IUrmEchogramReader
             && !UrmProtocolNodes.IsSignalReady(state);
 
         var stateRequest = UrmProtocolNodes.ReadSignalCaptureState();
-        long deadline = Environment.TickCount64 + CaptureReadyTimeoutMs;
+        var clock = System.Diagnostics.Stopwatch.StartNew();
         // A pending-type exchange error restarts the loop at once with no pause. The pacing comes
         // only from each request's own duration.
-        while (Environment.TickCount64 < deadline)
+        while (clock.ElapsedMilliseconds < CaptureReadyTimeoutMs)
         {
             cancellationToken.ThrowIfCancellationRequested();
             byte[]? response;

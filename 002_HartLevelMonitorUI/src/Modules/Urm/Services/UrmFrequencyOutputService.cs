@@ -83,14 +83,14 @@ public sealed class UrmFrequencyOutputService
         return _exchange.WriteAsync(Title, async ct =>
         {
             var (index, raw) = await UrmOutputInterfaceEdit
-                .CellAsync(_exchange, UrmOutputInterface.FrequencyOutput, outputEnabled, ct).ConfigureAwait(false);
+                .CellAsync(_exchange, UrmOutputInterface.Frequency, outputEnabled, ct).ConfigureAwait(false);
             cursor.Tick();
             // Cell 28 carries negative-flow modes for more than this output. Only the frequency
             // output's mode is replaced, and the rest are written back as read.
             var negative = await _exchange.ReadCellAsync(28, ct).ConfigureAwait(false);
             cursor.Tick();
             var negativeEdited = UrmNegativeFlowModeRules.WithMode(
-                negative, UrmNegativeFlowOutput.FrequencyOutput, negativeFlow);
+                negative, UrmNegativeFlowOutput.Frequency, negativeFlow);
             return UrmSettingsCells.Of(
                 (27, maxFrequencyHz),
                 (30, averagingMilliseconds),
@@ -108,28 +108,28 @@ public sealed class UrmFrequencyOutputService
         var cursor = new UrmStepCursor<UrmFrequencySlot>(progress, 6);
 
         var fmax = await _exchange.ReadCellAsync(27, cancellationToken).ConfigureAwait(false);
-        cursor.Show(UrmFrequencySlot.MaximumHertz, quantity: fmax);
+        cursor.Show(UrmFrequencySlot.MaximumHertz, whole: fmax);
 
         var averaging = await _exchange.ReadCellAsync(30, cancellationToken)
             .ConfigureAwait(false);
-        cursor.Show(UrmFrequencySlot.AveragingTime, quantity: averaging);
+        cursor.Show(UrmFrequencySlot.AveragingTime, whole: averaging);
 
         var maximum = await _exchange.ReadFloatAsync(32, cancellationToken).ConfigureAwait(false);
-        cursor.Show(UrmFrequencySlot.Maximum, maximum: maximum);
+        cursor.Show(UrmFrequencySlot.Maximum, number: maximum);
 
         // Cell 31 is only reported. WriteAsync never writes it.
         var quantity = await _exchange.ReadCellAsync(31, cancellationToken).ConfigureAwait(false);
-        cursor.Show(UrmFrequencySlot.Quantity, quantity: quantity);
+        cursor.Show(UrmFrequencySlot.Quantity, whole: quantity);
 
         var outputs = await _exchange.ReadCellAsync(5, cancellationToken).ConfigureAwait(false);
         var enabled = UrmSettingsMask.HasBit(outputs, 1u);
-        cursor.Show(UrmFrequencySlot.OutputSwitch, enabled: enabled);
+        cursor.Show(UrmFrequencySlot.OutputSwitch, flag: enabled);
 
         var actions = await _exchange.ReadCellAsync(28, cancellationToken).ConfigureAwait(false);
-        var negative = UrmNegativeFlowModeRules.Mode(actions, UrmNegativeFlowOutput.FrequencyOutput);
+        var negative = UrmNegativeFlowModeRules.Mode(actions, UrmNegativeFlowOutput.Frequency);
         // Progress shows only the low byte of cell 28, e.g. 0x00000102 shows 0x02. The mode itself
         // is decoded from the whole cell.
-        cursor.Show(UrmFrequencySlot.NegativeFlow, quantity: actions & 0xFF);
+        cursor.Show(UrmFrequencySlot.NegativeFlow, whole: actions & 0xFF);
 
         return new UrmFrequencyOutputSettings(fmax, averaging, maximum, quantity, enabled, negative);
     }

@@ -59,7 +59,7 @@ public sealed class UrmInterfaceSwitchService
             await SendLevelAsync(level, ct).ConfigureAwait(false);
             cursor.Tick();
             var (index, raw) = await UrmOutputInterfaceEdit
-                .CellAsync(_exchange, UrmOutputInterface.LogicOutput, outputEnabled, ct).ConfigureAwait(false);
+                .CellAsync(_exchange, UrmOutputInterface.Logic, outputEnabled, ct).ConfigureAwait(false);
             cursor.Tick();
             return UrmSettingsCells.Of((index, raw));
         }, cancellationToken, cursor.Tick);
@@ -73,12 +73,12 @@ public sealed class UrmInterfaceSwitchService
 
         var outputs = await _exchange.ReadCellAsync(5, cancellationToken).ConfigureAwait(false);
         var enabled = UrmSettingsMask.HasBit(outputs, 4u);
-        cursor.Show(UrmLogicSlot.OutputSwitch, enabled: enabled);
+        cursor.Show(UrmLogicSlot.OutputSwitch, flag: enabled);
 
         var payload = await _exchange.RequestAsync(UrmProtocolNodes.ReadLogicLevel(), cancellationToken)
             .ConfigureAwait(false);
         var level = ParseLevel(payload);
-        cursor.Show(UrmLogicSlot.Level, quantity: (uint)level);
+        cursor.Show(UrmLogicSlot.Level, whole: (uint)level);
 
         return new UrmLogicOutputSwitch(enabled, level);
     }
@@ -96,7 +96,7 @@ public sealed class UrmInterfaceSwitchService
         {
             0 => UrmLogicLevel.Low,
             1 => UrmLogicLevel.High,
-            _ => UrmLogicLevel.Indeterminate,
+            _ => UrmLogicLevel.Undefined,
         };
     }
 
@@ -156,11 +156,11 @@ public sealed class UrmInterfaceSwitchService
         // changed here.
         var display = UrmSettingsMask.HasBit(services, 256u);
         var currentLoop = UrmSettingsMask.HasBit(services, 4u);
-        cursor.Show(UrmDisplaySlot.DisplayAndLoop, quantity: currentLoop ? 1u : 0u, enabled: display);
+        cursor.Show(UrmDisplaySlot.DisplayAndLoop, whole: currentLoop ? 1u : 0u, flag: display);
 
         var timing = await _exchange.ReadCellAsync(7, cancellationToken).ConfigureAwait(false);
         var onTime = DisplayOnTime(timing);
-        cursor.Show(UrmDisplaySlot.OnTime, quantity: onTime);
+        cursor.Show(UrmDisplaySlot.OnTime, whole: onTime);
 
         return new UrmDisplaySwitch(display, currentLoop, onTime);
     }

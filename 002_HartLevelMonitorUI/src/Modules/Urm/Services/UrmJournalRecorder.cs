@@ -33,8 +33,8 @@ public sealed class UrmJournalRecorder : IUrmJournalRecorder
     private readonly object _sync = new();
     private readonly Dictionary<UrmJournalKind, Queue<UrmJournalRecord>> _records = new()
     {
-        [UrmJournalKind.Measurement] = new(),
-        [UrmJournalKind.Error] = new()
+        [UrmJournalKind.Measurements] = new(),
+        [UrmJournalKind.Errors] = new()
     };
 
     private readonly UrmVariableReader _variableReader;
@@ -142,8 +142,8 @@ public sealed class UrmJournalRecorder : IUrmJournalRecorder
             _lastPollFailure = null;
         }
 
-        JournalChanged?.Invoke(this, UrmJournalKind.Measurement);
-        JournalChanged?.Invoke(this, UrmJournalKind.Error);
+        JournalChanged?.Invoke(this, UrmJournalKind.Measurements);
+        JournalChanged?.Invoke(this, UrmJournalKind.Errors);
     }
 
     /// <inheritdoc />
@@ -197,10 +197,10 @@ public sealed class UrmJournalRecorder : IUrmJournalRecorder
                 LoopCurrentMa = snapshot.LoopCurrentMa,
                 StatusWord = _lastErrorWord
             };
-            Enqueue(UrmJournalKind.Measurement, record);
+            Enqueue(UrmJournalKind.Measurements, record);
         }
 
-        JournalChanged?.Invoke(this, UrmJournalKind.Measurement);
+        JournalChanged?.Invoke(this, UrmJournalKind.Measurements);
     }
 
     // ---------------------- журнал ошибок по команде 48 ----------------------
@@ -289,10 +289,10 @@ public sealed class UrmJournalRecorder : IUrmJournalRecorder
                 StatusWord = word,
                 Comment = comment
             };
-            Enqueue(UrmJournalKind.Error, record);
+            Enqueue(UrmJournalKind.Errors, record);
         }
 
-        JournalChanged?.Invoke(this, UrmJournalKind.Error);
+        JournalChanged?.Invoke(this, UrmJournalKind.Errors);
     }
 
     /// <summary>

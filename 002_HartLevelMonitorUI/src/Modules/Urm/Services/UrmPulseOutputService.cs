@@ -1,3 +1,5 @@
+using HartLevelMonitor.Core.Devices.Urm;
+
 namespace HartLevelMonitor.UI.Modules.Urm.Services;
 
 /// <summary>
@@ -107,20 +109,20 @@ public sealed class UrmPulseOutputService
         var cursor = new UrmStepCursor<UrmPulseSlot>(progress, 6);
 
         var weight = await _exchange.ReadCellAsync(36, cancellationToken).ConfigureAwait(false);
-        cursor.Show(UrmPulseSlot.Weight, raw: weight);
+        cursor.Show(UrmPulseSlot.Weight, whole: weight);
         var update = await _exchange.ReadCellAsync(35, cancellationToken).ConfigureAwait(false);
-        cursor.Show(UrmPulseSlot.Update, raw: update);
+        cursor.Show(UrmPulseSlot.Update, whole: update);
         var pulse = await _exchange.ReadCellAsync(33, cancellationToken).ConfigureAwait(false);
-        cursor.Show(UrmPulseSlot.Pulse, raw: pulse);
+        cursor.Show(UrmPulseSlot.Pulse, whole: pulse);
         var pause = await _exchange.ReadCellAsync(34, cancellationToken).ConfigureAwait(false);
-        cursor.Show(UrmPulseSlot.Pause, raw: pause);
+        cursor.Show(UrmPulseSlot.Pause, whole: pause);
         var unit = await _exchange.ReadCellAsync(37, cancellationToken).ConfigureAwait(false);
-        cursor.Show(UrmPulseSlot.Unit, raw: unit);
+        cursor.Show(UrmPulseSlot.Unit, whole: unit);
         // Only bit mask 2u of cell 5 is kept, as the pulse output on/off flag.
         var outputOn = UrmSettingsMask.HasBit(
             await _exchange.ReadCellAsync(5, cancellationToken).ConfigureAwait(false),
             2u);
-        cursor.Show(UrmPulseSlot.Output, isOn: outputOn);
+        cursor.Show(UrmPulseSlot.Output, flag: outputOn);
 
         return new UrmPulseOutputSettings(weight, update, pulse, pause, unit, outputOn);
     }

@@ -1,3 +1,4 @@
+using HartLevelMonitor.Core;
 using HartLevelMonitor.Core.Devices.Urm;
 using HartLevelMonitor.Drivers;
 
@@ -66,7 +67,7 @@ public sealed class UrmVariableReader : IDisposable
         await _gate.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
         {
-            byte[] command = UrmHartCommands.ToHartCommand(3);
+            HartCommand command = UrmHartCommands.ToHartCommand(3);
             var response = await driver
                 .SendCommandAsync(command, deviceAddress, default, 2000, cancellationToken)
                 .ConfigureAwait(false);
@@ -106,7 +107,7 @@ public sealed class UrmVariableReader : IDisposable
         await _gate.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
         {
-            byte[] command = UrmHartCommands.ToHartCommand(1);
+            HartCommand command = UrmHartCommands.ToHartCommand(1);
             var response = await driver
                 .SendCommandAsync(command, deviceAddress, default, 2000, cancellationToken)
                 .ConfigureAwait(false);
@@ -139,7 +140,7 @@ public sealed class UrmVariableReader : IDisposable
         await _gate.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
         {
-            byte[] command = UrmHartCommands.ToHartCommand(2);
+            HartCommand command = UrmHartCommands.ToHartCommand(2);
             var response = await driver
                 .SendCommandAsync(command, deviceAddress, default, 2000, cancellationToken)
                 .ConfigureAwait(false);
