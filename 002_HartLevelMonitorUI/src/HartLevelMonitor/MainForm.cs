@@ -193,10 +193,10 @@ public partial class MainForm : Form, HartLevelMonitor.UI.Shell.IShellHost
     /// gives 465.
     /// </summary>
     private int Dpi(int value) =>
-        (int)Math.Round(value * DeviceDpi / 96f);
+        (int)Math.Round(value * this.GetDpiScale());
 
     private float DpiF(float value) =>
-        (float)Math.Round(value * DeviceDpi / 96f);
+        (float)Math.Round(value * this.GetDpiScale());
 
     public bool SwitchToDeviceSelection { get; private set; }
 

@@ -26,9 +26,11 @@ namespace HartLevelMonitor.UI.Helpers
             // Every helper in this class reaches this line, so a null control surfaces here as
             // ArgumentNullException.
             ArgumentNullException.ThrowIfNull(control, nameof(control));
-            // Read from the control at the moment of the call; 144 DPI gives 1.5 and 120 DPI gives
-            // 1.25. Values scaled earlier are not recomputed if the DPI later changes.
-            return control.DeviceDpi / BaseDpi;
+            // Read at the moment of the call; 144 DPI gives 1.5 and 120 DPI gives 1.25. Values scaled
+            // earlier are not recomputed if the DPI later changes. Without per-monitor awareness
+            // (net48) a control's DPI is the system DPI, which Mono's WinForms reports only here.
+            using var screen = Graphics.FromHwnd(IntPtr.Zero);
+            return screen.DpiX / BaseDpi;
         }
 
         /// <summary>
