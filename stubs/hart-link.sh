@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
 # Stand-in link for development and tests (not part of the program): a socat pty pair plays the
 # serial line, one end linked as /dev/ttyUSB_HART for the program, the other end answered by the
-# device stand-in (DeviceStandIn). Builds the LD_PRELOAD shim and the stand-in when missing.
+# device stand-in (DeviceStandIn). Builds the LD_PRELOAD shim and the stand-in.
 #
 #   stubs/hart-link.sh start --device UltraFlex1300|URM|UltraBuoy [--poll N] [stand-in options...]
 #   stubs/hart-link.sh stop
@@ -15,8 +15,8 @@ shim="$here/ptyserial/libptyserial.so"
 standin="$here/DeviceStandIn/bin/Debug/net48/DeviceStandIn.exe"
 
 build() {
-  [ -f "$shim" ] || gcc -shared -fPIC -O2 -o "$shim" "$here/ptyserial/ptyserial.c" -ldl
-  [ -f "$standin" ] || dotnet build "$here/DeviceStandIn/DeviceStandIn.csproj" -nologo -v q >/dev/null
+  gcc -shared -fPIC -O2 -o "$shim" "$here/ptyserial/ptyserial.c" -ldl
+  dotnet build "$here/DeviceStandIn/DeviceStandIn.csproj" -nologo -v q >/dev/null
 }
 
 stop() {
@@ -30,7 +30,7 @@ stop() {
 }
 
 start() {
-  build
+  [ -f "$standin" ] || build
   stop
   mkdir -p "$state"
   socat "pty,raw,echo=0,link=$link" "pty,raw,echo=0,link=$device_end" >/dev/null 2>"$state/socat.log" &

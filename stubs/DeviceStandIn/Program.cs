@@ -5,9 +5,10 @@
 //
 //   mono DeviceStandIn.exe --port PATH --device UltraFlex1300|URM|UltraBuoy [--poll N]
 //        [--pv V] [--pv-unit U] [--sv V] [--tv V] [--qv V] [--current MA] [--percent P]
-//        [--status48 HEX]
+//        [--status48 HEX] [--serial TEXT] [--software N] [--eeprom N]
 using System.Globalization;
 using System.IO;
+using System.Text;
 
 namespace DeviceStandIn;
 
@@ -159,6 +160,13 @@ internal sealed class Device
         _current = Number(options, "current", "12");
         _percent = Number(options, "percent", "50");
         _status48 = HexBytes(Option(options, "status48", "00000000"));
+        // UltraFlex1300 keeps its serial number (12 characters at 483) and its software and
+        // EEPROM revisions (bytes at 8 and 9) in memory area 1.
+        var serial = Encoding.ASCII.GetBytes(Option(options, "serial", "0001").PadRight(12, '\0'));
+        for (int i = 0; i < 12; i++)
+            _memory[0x010000 + 483 + i] = serial[i];
+        _memory[0x010008] = byte.Parse(Option(options, "software", "5"), CultureInfo.InvariantCulture);
+        _memory[0x010009] = byte.Parse(Option(options, "eeprom", "2"), CultureInfo.InvariantCulture);
     }
 
     public string Name { get; }

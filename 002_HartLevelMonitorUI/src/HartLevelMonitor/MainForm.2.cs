@@ -775,9 +775,9 @@ namespace HartLevelMonitor
                     }
                     finally
                     {
-                        UpdateInteractionButtonsState();
+                        // The command box and the port controls follow the new connection state.
+                        UpdateUIState();
                         buttonConnect.Enabled = true;
-                        UpdateStatusBar();
                     }
                 }
                 else

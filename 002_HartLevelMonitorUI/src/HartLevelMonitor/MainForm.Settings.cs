@@ -58,12 +58,12 @@ public partial class MainForm
     /// <summary>Builds the connection tab from the form's controls and wires its buttons.</summary>
     private void CreateSettingsPanelInTab(TabPage tabPage)
     {
-        _comboBoxHartAddress = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = Dpi(60) };
+        _comboBoxHartAddress = new ComboBox { Name = "comboBoxHartAddress", DropDownStyle = ComboBoxStyle.DropDownList, Width = Dpi(60) };
         _comboBoxHartAddress.Items.AddRange(Enumerable.Range(0, 16).Select(i => (object)i.ToString(CultureInfo.InvariantCulture)).ToArray());
         _comboBoxHartAddress.SelectedIndex = 0;
-        _checkBoxScanHartAddresses = new CheckBox { Text = "Перебор адресов", AutoSize = true, Margin = new Padding(Dpi(8), Dpi(6), 0, 0) };
-        buttonReadHartAddress = new Button { Text = "Читать", AutoSize = true };
-        buttonWriteHartAddress = new Button { Text = "Записать", AutoSize = true };
+        _checkBoxScanHartAddresses = new CheckBox { Name = "checkBoxScanHartAddresses", Text = "Перебор адресов", AutoSize = true, Margin = new Padding(Dpi(8), Dpi(6), 0, 0) };
+        buttonReadHartAddress = new Button { Name = "buttonReadHartAddress", Text = "Читать", AutoSize = true };
+        buttonWriteHartAddress = new Button { Name = "buttonWriteHartAddress", Text = "Записать", AutoSize = true };
 
         settingsPanel = new Panel { Dock = DockStyle.Fill, Padding = new Padding(Dpi(8)) };
         var layout = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1 };
