@@ -5,7 +5,7 @@
 //
 //   mono DeviceStandIn.exe --port PATH --device UltraFlex1300|URM|UltraBuoy [--poll N]
 //        [--pv V] [--pv-unit U] [--sv V] [--tv V] [--qv V] [--current MA] [--percent P]
-//        [--status48 HEX] [--serial TEXT] [--software N] [--eeprom N]
+//        [--status48 HEX] [--device-status HEX] [--errors HEX] [--serial TEXT] [--software N] [--eeprom N]
 using System.Globalization;
 using System.IO;
 using System.Text;
@@ -38,7 +38,7 @@ internal static class Program
 
             var reply = device.Answer(request);
             if (reply is not null)
-                link.WriteReply(request, reply.Value.Code, reply.Value.Data);
+                link.WriteReply(request, reply.Value.Code, device.DeviceStatus, reply.Value.Data);
         }
     }
 }
@@ -92,7 +92,7 @@ internal sealed class FrameLink
         }
     }
 
-    public void WriteReply(Request request, byte code, byte[] data)
+    public void WriteReply(Request request, byte code, byte status, byte[] data)
     {
         var frame = new List<byte> { 0xFF, 0xFF, 0xFF, 0xFF, 0xFF };
         int start = frame.Count;
@@ -101,7 +101,7 @@ internal sealed class FrameLink
         frame.Add(request.Command);
         frame.Add((byte)(data.Length + 2));
         frame.Add(code);
-        frame.Add(0x00);
+        frame.Add(status);
         frame.AddRange(data);
         byte check = 0;
         for (int i = start; i < frame.Count; i++)
@@ -160,6 +160,7 @@ internal sealed class Device
         _current = Number(options, "current", "12");
         _percent = Number(options, "percent", "50");
         _status48 = HexBytes(Option(options, "status48", "00000000"));
+        DeviceStatus = HexBytes(Option(options, "device-status", "00"))[0];
         // UltraFlex1300 keeps its serial number (12 characters at 483) and its software and
         // EEPROM revisions (bytes at 8 and 9) in memory area 1.
         var serial = Encoding.ASCII.GetBytes(Option(options, "serial", "0001").PadRight(12, '\0'));
@@ -167,11 +168,18 @@ internal sealed class Device
             _memory[0x010000 + 483 + i] = serial[i];
         _memory[0x010008] = byte.Parse(Option(options, "software", "5"), CultureInfo.InvariantCulture);
         _memory[0x010009] = byte.Parse(Option(options, "eeprom", "2"), CultureInfo.InvariantCulture);
+        // Its error word (DeviceErrorCodes bits) is a big-endian word at 0x057D.
+        var errors = HexBytes(Option(options, "errors", "0000"));
+        _memory[0x01057D] = errors[0];
+        _memory[0x01057E] = errors[1];
     }
 
     public string Name { get; }
 
     public byte PollingAddress { get; private set; }
+
+    /// <summary>The device status byte that follows the response code in every reply.</summary>
+    public byte DeviceStatus { get; }
 
     public (byte Code, byte[] Data)? Answer(Request request)
     {

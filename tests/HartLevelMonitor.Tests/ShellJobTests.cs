@@ -85,3 +85,170 @@ public class ShellJobTests
         });
     }
 }
+
+[Collection(DeviceLinkCollection.Name)]
+public class ShellSettingsJobTests
+{
+    [Theory]
+    [InlineData(DeviceKind.UltraFlex1300, "UltraFlex1300")]
+    [InlineData(DeviceKind.Urm, "URM")]
+    public void WritesThePollingAddressAndReadsItBack(DeviceKind kind, string standInDevice)
+    {
+        var shown = new List<string>();
+        using var standIn = StandIn.Start(standInDevice);
+        WithMainWindow(kind, form =>
+        {
+            Ui.Connect(form);
+            var address = Ui.Find<ComboBox>(form, "comboBoxHartAddress");
+            using (Ui.AnswerDialogs(form, shown))
+            {
+                address.SelectedIndex = 5;
+                Ui.Find<Button>(form, "buttonWriteHartAddress").PerformClick();
+                Assert.True(Ui.PumpUntil(() => Ui.Log(form).Contains("Адрес HART записан: 5")));
+                address.SelectedIndex = 0;
+                Ui.Find<Button>(form, "buttonReadHartAddress").PerformClick();
+                Assert.True(Ui.PumpUntil(() => Ui.Log(form).Contains("Адрес HART прочитан: 5")));
+            }
+            Assert.Equal(5, address.SelectedIndex);
+        });
+    }
+
+    [Fact]
+    public void WritesTheDeviceDateAndReadsItBack()
+    {
+        using var standIn = StandIn.Start("UltraFlex1300");
+        WithMainWindow(DeviceKind.UltraFlex1300, form =>
+        {
+            Ui.Connect(form);
+            Ui.Find<TextBox>(form, "textBoxDay").Text = "24";
+            Ui.Find<TextBox>(form, "textBoxMonth").Text = "12";
+            Ui.Find<TextBox>(form, "textBoxYear").Text = "26";
+            Ui.Find<Button>(form, "btnDateWrite").PerformClick();
+            Assert.True(Ui.PumpUntil(() => Ui.Log(form).Contains("Дата прибора записана: 24.12.26")));
+            Ui.Find<TextBox>(form, "textBoxDay").Text = "XX";
+            Ui.Find<Button>(form, "btnDateRead").PerformClick();
+            Assert.True(Ui.PumpUntil(() => Ui.Log(form).Contains("Дата прибора: 24.12.26")));
+            Assert.Equal("24", Ui.Find<TextBox>(form, "textBoxDay").Text);
+        });
+    }
+
+    [Fact]
+    public void ServiceRoleNeedsItsPasswordAndOpensTheServiceTabs()
+    {
+        var shown = new List<string>();
+        WithMainWindow(DeviceKind.UltraFlex1300, form =>
+        {
+            var role = Ui.Find<ComboBox>(form, "comboBoxUser");
+            var password = Ui.Find<TextBox>(form, "textBoxPassword");
+            using (Ui.AnswerDialogs(form, shown))
+            {
+                role.SelectedIndex = 1;
+                password.Text = "wrong";
+                Ui.Find<Button>(form, "btnUserOk").PerformClick();
+                Ui.Pump(300);
+            }
+            Assert.Contains(shown, text => text.StartsWith("Ошибка"));
+            Assert.DoesNotContain(Tabs(form), page => page.Name == "tabPageService");
+
+            role.SelectedIndex = 1;
+            password.Text = "SERVICE_PASSWORD_PLACEHOLDER";
+            Ui.Find<Button>(form, "btnUserOk").PerformClick();
+            Assert.Contains(Tabs(form), page => page.Name == "tabPageService");
+
+            role.SelectedIndex = 0;
+            Ui.Find<Button>(form, "btnUserOk").PerformClick();
+            Assert.DoesNotContain(Tabs(form), page => page.Name == "tabPageService");
+        });
+    }
+}
+
+[Collection(DeviceLinkCollection.Name)]
+public class ShellInfoJobTests
+{
+    [Fact]
+    public void StatusLogShowsTheStatusBitsAndTheModuleErrors()
+    {
+        using var standIn = StandIn.Start("UltraFlex1300", extra: "--device-status 41 --errors 8001");
+        WithMainWindow(DeviceKind.UltraFlex1300, form =>
+        {
+            Ui.Connect(form);
+            var log = Ui.Find<TextBox>(form, "textBoxStatusLog");
+            log.Clear();
+            Ui.Find<Button>(form, "btnReadStatusLog").PerformClick();
+            Assert.True(Ui.PumpUntil(() => log.Text.Contains("Статус: Ошибка конфигурации")));
+            Assert.Contains("Статус прибора: 0x41", log.Text);
+            Assert.Contains("Первичная переменная вне диапазона", log.Text);
+            Assert.Contains("Конфигурация изменена", log.Text);
+            Assert.Contains("Статус: Ошибка ОЗУ", log.Text);
+        });
+    }
+
+    [Fact]
+    public void MenusOpenHelpAboutAndLanguage()
+    {
+        var shown = new List<string>();
+        WithMainWindow(DeviceKind.UltraFlex1300, form =>
+        {
+            IEnumerable<ToolStripMenuItem> All(ToolStripItemCollection items) =>
+                items.OfType<ToolStripMenuItem>().SelectMany(item => new[] { item }.Concat(All(item.DropDownItems)));
+            ToolStripMenuItem Item(string name) =>
+                All(Ui.Find<MenuStrip>(form, "menuStripMain").Items).Single(item => item.Name == name);
+
+            Item("referenceToolStripMenuItem").PerformClick();
+            Ui.Pump(300);
+            var help = Application.OpenForms.OfType<HartLevelMonitor.UI.Forms.HelpForm>().Single();
+            Assert.Equal("Справка", help.Text);
+            help.Close();
+
+            using (Ui.AnswerDialogs(form, shown))
+            {
+                Item("aboutToolStripMenuItem").PerformClick();
+                Item("requestTabParametersToolStripMenuItem").PerformClick();
+            }
+            Assert.Contains(shown, text => text.StartsWith("О программе"));
+            Assert.Contains(shown, text => text.StartsWith("Чтение недоступно"));
+
+            Item("languageRussianToolStripMenuItem").PerformClick();
+            Assert.True(Item("languageRussianToolStripMenuItem").Checked);
+        });
+    }
+
+    [Fact]
+    public void ExtendedDeviceInfoOpensAndWhatIsWrittenIsReadBack()
+    {
+        var shown = new List<string>();
+        using var standIn = StandIn.Start("URM");
+        WithMainWindow(DeviceKind.Urm, form =>
+        {
+            Ui.Connect(form);
+            using (Ui.AnswerDialogs(form, shown))
+            {
+                Ui.Find<Button>(form, "btnExtendedDeviceInfo").PerformClick();
+                Ui.Pump(500);
+            }
+        });
+        Assert.Contains(shown, text => text.StartsWith("Расширенная информация об устройстве"));
+
+        // Off the window's thread: its synchronization context would wait for this very thread.
+        Task.Run(async () =>
+        {
+            var (driver, address) = await StandIn.ConnectAsync();
+            using (driver)
+            {
+                var service = new HartLevelMonitor.UI.Services.HartExtendedDeviceInfoService(driver, () => address);
+                Assert.True((await service.WriteMessageAsync("LEVEL TEST")).Success);
+                Assert.True((await service.WriteTagDescriptorDateAsync("TANK1", "DESCRIPTOR", 24, 12, 126)).Success);
+                Assert.True((await service.WriteLongTagAsync("Long tag of the test")).Success);
+                Assert.True((await service.WriteFinalAssemblyNumberAsync(123456)).Success);
+
+                var info = (await service.ReadAllAsync())!;
+                Assert.Equal("LEVEL TEST", info.Message.Trim());
+                Assert.Equal("TANK1", info.Tag.Trim());
+                Assert.Equal("DESCRIPTOR", info.Descriptor.Trim());
+                Assert.Equal((24, 12, 126), (info.Day, info.Month, info.Year));
+                Assert.Equal("Long tag of the test", info.LongTag.Trim());
+                Assert.Equal(123456u, info.FinalAssemblyRaw);
+            }
+        }).GetAwaiter().GetResult();
+    }
+}
