@@ -252,3 +252,23 @@ public class ShellInfoJobTests
         }).GetAwaiter().GetResult();
     }
 }
+
+[Collection(DeviceLinkCollection.Name)]
+public class ShellConfigurationJobTests
+{
+    [Fact]
+    public void UltraBuoySaysItsParameterMapIsNotSet()
+    {
+        var shown = new List<string>();
+        WithMainWindow(DeviceKind.UltraBuoy, form =>
+        {
+            using (Ui.AnswerDialogs(form, shown))
+            {
+                Ui.Find<Button>(form, "btnSaveConfig").PerformClick();
+                Ui.Find<Button>(form, "btnLoadConfig").PerformClick();
+                Ui.Pump(300);
+            }
+        });
+        Assert.Equal(2, shown.Count(text => text.StartsWith("Недоступно")));
+    }
+}

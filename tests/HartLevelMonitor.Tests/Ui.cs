@@ -23,7 +23,8 @@ internal static class Ui
     /// Closes every window the program opens over <paramref name="owner"/> (message boxes included)
     /// and records the text of its labels, until disposed.
     /// </summary>
-    public static IDisposable AnswerDialogs(Form owner, List<string> shown)
+    /// <remarks>A file dialog is answered with <paramref name="fileName"/> when one is given.</remarks>
+    public static IDisposable AnswerDialogs(Form owner, List<string> shown, string? fileName = null)
     {
         var timer = new System.Windows.Forms.Timer { Interval = 100 };
         timer.Tick += (_, _) =>
@@ -31,12 +32,25 @@ internal static class Ui
             foreach (var form in Application.OpenForms.Cast<Form>().Where(form => form != owner && form.Visible).ToList())
             {
                 shown.Add(form.Text + ": " + string.Join(" ", Texts(form)));
-                form.Close();
+                var name = All(form).OfType<ComboBox>().FirstOrDefault(box => box.DropDownStyle == ComboBoxStyle.DropDown);
+                var accept = All(form).OfType<Button>().FirstOrDefault(button => button.Text is "Save" or "Open" or "&Save" or "&Open");
+                if (fileName != null && name != null && accept != null)
+                {
+                    name.Text = fileName;
+                    accept.PerformClick();
+                }
+                else
+                {
+                    form.Close();
+                }
             }
         };
         timer.Start();
         return timer;
     }
+
+    private static IEnumerable<Control> All(Control parent) =>
+        parent.Controls.Cast<Control>().SelectMany(child => new[] { child }.Concat(All(child)));
 
     private static IEnumerable<string> Texts(Control parent) =>
         parent.Controls.Cast<Control>().SelectMany(child => new[] { child.Text }.Concat(Texts(child)));
