@@ -226,12 +226,41 @@ internal sealed class Device
                 return (0, Concat(new byte[] { _alarmSelection, 0, _variables[0].Unit },
                     Float(10f), Float(0f), Float(1f), new byte[] { 0, 250, 0 }));
             case 48: return (0, Concat(_status48, new byte[] { 0, 0 }));
+            case 129: return (0, EchoHeader());
+            case 141: return EchoPoints(data);
             case 251: return ReadMemory(data);
             case 252: return WriteMemory(data);
             default:
                 Console.WriteLine($"stand-in: command {request.Command} not implemented");
                 return (64, Array.Empty<byte>());
         }
+    }
+
+    // Echogram, in the layout GraphTabControl defines: 129 → u16 point count, f32 metres per point,
+    // u16 indices of P1 (reference pulse), P2 (surface at the distance SV) and P3 (probe end);
+    // 141 with «u16 first, u8 count» → the same three bytes and one amplitude byte per point.
+    private const int EchoPointCount = 200;
+    private const float EchoStep = 0.02f;
+
+    private int[] EchoPeaks() => new[] { 5, Math.Min(EchoPointCount - 10, (int)(_variables[1].Value / EchoStep)), EchoPointCount - 5 };
+
+    private byte[] EchoHeader()
+    {
+        var peaks = EchoPeaks();
+        return Concat(new[] { (byte)(EchoPointCount >> 8), (byte)EchoPointCount }, Float(EchoStep),
+            peaks.SelectMany(p => new[] { (byte)(p >> 8), (byte)p }).ToArray());
+    }
+
+    private (byte, byte[]) EchoPoints(byte[] data)
+    {
+        if (data.Length < 3)
+            return (5, Array.Empty<byte>());
+        int first = (data[0] << 8) | data[1];
+        int count = Math.Min(data[2], Math.Max(0, EchoPointCount - first));
+        var peaks = EchoPeaks();
+        var amplitudes = Enumerable.Range(first, count).Select(i =>
+            (byte)Math.Min(255, 10 + peaks.Sum(p => 200 * Math.Exp(-(i - p) * (i - p) / 8.0))));
+        return (0, data.Take(3).Concat(amplitudes).ToArray());
     }
 
     private byte[] Identity() => new byte[]
