@@ -1,3 +1,4 @@
+using System.IO;
 using HartLevelMonitor.Core.Devices;
 using Xunit;
 using static HartLevelMonitor.Tests.MainWindowTests;
@@ -256,6 +257,40 @@ public class ShellInfoJobTests
 [Collection(DeviceLinkCollection.Name)]
 public class ShellConfigurationJobTests
 {
+    [Fact]
+    public void ReadsSavesLoadsAndWritesTheConfiguration()
+    {
+        var shown = new List<string>();
+        var file = Path.Combine(Path.GetTempPath(), $"config_{Guid.NewGuid():N}.json");
+        using var standIn = StandIn.Start("UltraFlex1300");
+        WithMainWindow(DeviceKind.UltraFlex1300, form =>
+        {
+            Ui.Connect(form);
+            using var dialogs = Ui.AnswerDialogs(form, shown, file);
+            Ui.Find<Button>(form, "btnReadConfig").PerformClick();
+            Assert.True(Ui.PumpUntil(() => Ui.Find<Button>(form, "btnSaveConfig").Enabled, 60000));
+            Ui.Find<Button>(form, "btnSaveConfig").PerformClick();
+            Assert.True(Ui.PumpUntil(() => shown.Any(text => text.StartsWith("Готово"))), string.Join("\n", shown));
+
+            // The file now says the polling address is 7; loading it and writing it sends that.
+            // Off the window's thread: its synchronization context would wait for this very thread.
+            Task.Run(async () =>
+            {
+                var snapshot = (await HartLevelMonitor.Core.Config.DeviceConfigSerializer.LoadAsync(file))!;
+                var index = snapshot.Parameters.FindIndex(p => p.Name == "Адрес HART");
+                snapshot.Parameters[index] = snapshot.Parameters[index] with { Value = "7" };
+                await HartLevelMonitor.Core.Config.DeviceConfigSerializer.SaveAsync(snapshot, file);
+            }).GetAwaiter().GetResult();
+            Ui.Find<Button>(form, "btnLoadConfig").PerformClick();
+            Assert.True(Ui.PumpUntil(() => shown.Any(text => text.StartsWith("Загрузка завершена"))), string.Join("\n", shown));
+            Ui.Find<Button>(form, "btnWriteConfig").PerformClick();
+            Assert.True(Ui.PumpUntil(() => shown.Any(text => text.StartsWith("Запись завершена")), 60000), string.Join("\n", shown));
+            Ui.Find<Button>(form, "buttonReadHartAddress").PerformClick();
+            Assert.True(Ui.PumpUntil(() => Ui.Log(form).Contains("Адрес HART прочитан: 7")));
+        });
+        File.Delete(file);
+    }
+
     [Fact]
     public void UltraBuoySaysItsParameterMapIsNotSet()
     {

@@ -23,7 +23,10 @@ internal static class Ui
     /// Closes every window the program opens over <paramref name="owner"/> (message boxes included)
     /// and records the text of its labels, until disposed.
     /// </summary>
-    /// <remarks>A file dialog is answered with <paramref name="fileName"/> when one is given.</remarks>
+    /// <remarks>
+    /// A file dialog is answered with <paramref name="fileName"/> when one is given, and a question
+    /// with «Yes».
+    /// </remarks>
     public static IDisposable AnswerDialogs(Form owner, List<string> shown, string? fileName = null)
     {
         var timer = new System.Windows.Forms.Timer { Interval = 100 };
@@ -34,10 +37,15 @@ internal static class Ui
                 shown.Add(form.Text + ": " + string.Join(" ", Texts(form)));
                 var name = All(form).OfType<ComboBox>().FirstOrDefault(box => box.DropDownStyle == ComboBoxStyle.DropDown);
                 var accept = All(form).OfType<Button>().FirstOrDefault(button => button.Text is "Save" or "Open" or "&Save" or "&Open");
+                var yes = All(form).OfType<Button>().FirstOrDefault(button => button.Text is "Yes" or "&Yes");
                 if (fileName != null && name != null && accept != null)
                 {
                     name.Text = fileName;
                     accept.PerformClick();
+                }
+                else if (yes != null)
+                {
+                    yes.PerformClick();
                 }
                 else
                 {
