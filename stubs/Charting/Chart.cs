@@ -30,8 +30,6 @@ public enum ChartImageFormat { Png, Jpeg, Bmp }
 
 public enum ChartElementType { Nothing, AxisLabels }
 
-public enum MarkerStyle { None, Circle, Square, Diamond, Triangle, Cross }
-
 /// <summary>Chart control: a ZedGraph control drawn from this model.</summary>
 public class Chart : ZedGraphControl
 {
@@ -128,12 +126,12 @@ public class Chart : ZedGraphControl
                 points.Add(point.XValue, point.IsEmpty ? PointPairBase.Missing : point.YValues[0]);
             var label = series.IsVisibleInLegend ? series.LegendText ?? series.Name : string.Empty;
             var curve = pane.AddCurve(label, points, series.Color,
-                series.ChartType == SeriesChartType.Point ? ToSymbol(series.MarkerStyle) : SymbolType.None);
+                series.ChartType == SeriesChartType.Point ? SymbolType.Circle : SymbolType.None);
             curve.Line.IsVisible = series.ChartType == SeriesChartType.Line;
             curve.Line.Width = Math.Max(1, series.BorderWidth);
             ApplyDash(curve.Line, series.BorderDashStyle);
             curve.Symbol.Size = series.MarkerSize;
-            curve.Symbol.Fill = new Fill(series.MarkerColor.IsEmpty ? series.Color : series.MarkerColor);
+            curve.Symbol.Fill = new Fill(series.Color);
             curve.IsY2Axis = series.YAxisType == AxisType.Secondary;
             curve.Label.IsVisible = series.IsVisibleInLegend;
             secondaryUsed |= curve.IsY2Axis;
@@ -174,7 +172,7 @@ public class Chart : ZedGraphControl
 
     internal string FormatLabel(double value, string format)
     {
-        var args = new FormatNumberEventArgs(value, format, value.ToString(format, Globalization.CultureInfo.CurrentCulture));
+        var args = new FormatNumberEventArgs(value, value.ToString(format, Globalization.CultureInfo.CurrentCulture));
         FormatNumber?.Invoke(this, args);
         return args.LocalizedValue;
     }
@@ -196,16 +194,6 @@ public class Chart : ZedGraphControl
             _ => Drawing.Drawing2D.DashStyle.Solid,
         };
     }
-
-    private static SymbolType ToSymbol(MarkerStyle style) => style switch
-    {
-        MarkerStyle.Square => SymbolType.Square,
-        MarkerStyle.Diamond => SymbolType.Diamond,
-        MarkerStyle.Triangle => SymbolType.Triangle,
-        MarkerStyle.Cross => SymbolType.XCross,
-        MarkerStyle.None => SymbolType.None,
-        _ => SymbolType.Circle,
-    };
 }
 
 /// <summary>A collection that repaints its chart when it changes.</summary>
@@ -478,11 +466,7 @@ public class Series
 
     public string LabelFormat { get; set; } = string.Empty;
 
-    public MarkerStyle MarkerStyle { get; set; } = MarkerStyle.Circle;
-
     public int MarkerSize { get; set; } = 5;
-
-    public Color MarkerColor { get; set; }
 
     public DataPointCustomProperties EmptyPointStyle { get; } = new();
 
@@ -548,16 +532,13 @@ public class Legend
 
 public class FormatNumberEventArgs : EventArgs
 {
-    internal FormatNumberEventArgs(double value, string format, string localizedValue)
+    internal FormatNumberEventArgs(double value, string localizedValue)
     {
         Value = value;
-        Format = format;
         LocalizedValue = localizedValue;
     }
 
     public double Value { get; }
-
-    public string Format { get; }
 
     public string LocalizedValue { get; set; }
 

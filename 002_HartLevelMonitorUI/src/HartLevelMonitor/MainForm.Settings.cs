@@ -104,17 +104,8 @@ public partial class MainForm
 
     private async Task OnReadDateClickAsync()
     {
-        if (IsPlaceholderModule())
-        {
-            ShowParameterMapNotReady();
+        if (!CanUseDeviceDate("Чтение недоступно"))
             return;
-        }
-
-        if (!IsInteractionAvailable())
-        {
-            MessageBox.Show("Нет подключения к устройству.", "Чтение недоступно", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-            return;
-        }
 
         var day = await ReadDatePartAsync(_dayParameterNames);
         var month = await ReadDatePartAsync(_monthParameterNames);
@@ -133,17 +124,8 @@ public partial class MainForm
 
     private async Task OnWriteDateClickAsync()
     {
-        if (IsPlaceholderModule())
-        {
-            ShowParameterMapNotReady();
+        if (!CanUseDeviceDate("Запись недоступна"))
             return;
-        }
-
-        if (!IsInteractionAvailable())
-        {
-            MessageBox.Show("Нет подключения к устройству.", "Запись недоступна", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-            return;
-        }
 
         // The year box holds two digits, as SetDeviceDate shows it.
         if (!byte.TryParse(textBoxDay.Text, out var day) || !byte.TryParse(textBoxMonth.Text, out var month)
@@ -159,6 +141,19 @@ public partial class MainForm
         {
             AppendLog($"✅ Дата прибора записана: {day:00}.{month:00}.{year:00}");
         }
+    }
+
+    private bool CanUseDeviceDate(string unavailableTitle)
+    {
+        if (IsPlaceholderModule())
+        {
+            ShowParameterMapNotReady();
+            return false;
+        }
+
+        if (!IsInteractionAvailable())
+            MessageBox.Show("Нет подключения к устройству.", unavailableTitle, MessageBoxButtons.OK, MessageBoxIcon.Warning);
+        return IsInteractionAvailable();
     }
 
     /// <summary>The first of the names that the loaded DCF holds.</summary>
