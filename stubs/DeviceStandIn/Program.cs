@@ -125,7 +125,7 @@ internal sealed class FrameLink
 }
 
 /// <summary>The device's state and its answers to each command it knows.</summary>
-internal sealed class Device
+internal sealed partial class Device
 {
     private readonly byte _manufacturer;
     private readonly byte _deviceType;
@@ -140,6 +140,11 @@ internal sealed class Device
     private byte[] _finalAssembly = new byte[3];
     private byte[] _longTag = new byte[32];
     private byte _alarmSelection = 1;
+    private float? _fixedCurrent;
+    private byte[] _tankGeometry = { 0, 45, 0x41, 0x20, 0, 0, 0x40, 0x40, 0, 0 };
+    private byte _strappingSize = 2;
+    private readonly Dictionary<byte, byte[]> _strappingRows = new();
+    private byte[] _lcdMask = { 0x01, 0x00, 0x00 };
 
     public Device(Dictionary<string, string> options)
     {
@@ -172,7 +177,13 @@ internal sealed class Device
         var errors = HexBytes(Option(options, "errors", "0000"));
         _memory[0x01057D] = errors[0];
         _memory[0x01057E] = errors[1];
+        _options = options;
+        StartUrm(options);
     }
+
+    private readonly Dictionary<string, string> _options;
+
+    private string Option(string name, string fallback) => Option(_options, name, fallback);
 
     public string Name { get; }
 
@@ -180,6 +191,9 @@ internal sealed class Device
 
     /// <summary>The device status byte that follows the response code in every reply.</summary>
     public byte DeviceStatus { get; }
+
+    /// <summary>The loop current: the fixed current while command 40 holds one, else the given one.</summary>
+    private float Current => _fixedCurrent ?? _current;
 
     public (byte Code, byte[] Data)? Answer(Request request)
     {
@@ -200,9 +214,9 @@ internal sealed class Device
         {
             case 0: return (0, Identity());
             case 1: return (0, Concat(new[] { _variables[0].Unit }, Float(_variables[0].Value)));
-            case 2: return (0, Concat(Float(_current), Float(_percent)));
+            case 2: return (0, Concat(Float(Current), Float(_percent)));
             case 3:
-                return (0, Concat(Float(_current),
+                return (0, Concat(Float(Current),
                     Slot(0).Skip(1).ToArray(), Slot(1).Skip(1).ToArray(), Slot(2).Skip(1).ToArray(), Slot(3).Skip(1).ToArray()));
             case 6:
                 if (data.Length < 1 || data[0] > 15)
@@ -226,6 +240,39 @@ internal sealed class Device
                 return (0, Concat(new byte[] { _alarmSelection, 0, _variables[0].Unit },
                     Float(10f), Float(0f), Float(1f), new byte[] { 0, 250, 0 }));
             case 48: return (0, Concat(_status48, new byte[] { 0, 0 }));
+            case 40:
+                // Fixed-current mode: the loop current the device then reports; 0 leaves the mode.
+                if (data.Length < 4)
+                    return (5, Array.Empty<byte>());
+                float fixedCurrent = ToFloat(data, 0);
+                _fixedCurrent = fixedCurrent == 0 ? null : fixedCurrent;
+                return (0, data.Take(4).ToArray());
+            case 41: return (0, new byte[] { 0x0E });
+            case 45:
+            case 46: return data.Length < 4 ? ((byte)5, Array.Empty<byte>()) : ((byte)0, data.Take(4).ToArray());
+            case 130: return Store(ref _tankGeometry, data);
+            case 131: return (0, _tankGeometry);
+            case 132:
+                if (data.Length != 11 || data[0] >= 10)
+                    return (2, Array.Empty<byte>());
+                _strappingRows[data[0]] = (byte[])data.Clone();
+                return (0, data);
+            case 133:
+                if (data.Length < 1 || data[0] >= 10)
+                    return (2, Array.Empty<byte>());
+                return (0, _strappingRows.TryGetValue(data[0], out var row)
+                    ? row : Concat(new byte[] { data[0], _tankGeometry[1] }, Float(0), new byte[] { 43 }, Float(0)));
+            case 134:
+                // The strapping table holds at most 10 rows.
+                if (data.Length < 1 || data[0] > 10)
+                    return (3, Array.Empty<byte>());
+                _strappingSize = data[0];
+                return (0, new[] { _strappingSize });
+            case 135: return (0, new[] { _strappingSize });
+            case 154: return data.Length == 1 && data[0] is 100 or 101 ? ((byte)0, data) : ((byte)2, Array.Empty<byte>());
+            case 155: return Store(ref _lcdMask, data);
+            case 156: return (0, _lcdMask);
+            case 128: return SpecialProtocol(data);
             case 129: return (0, EchoHeader());
             case 141: return EchoPoints(data);
             case 251: return ReadMemory(data);
@@ -320,6 +367,14 @@ internal sealed class Device
         if (BitConverter.IsLittleEndian)
             Array.Reverse(bytes);
         return bytes;
+    }
+
+    private static float ToFloat(byte[] data, int offset)
+    {
+        var bytes = data.Skip(offset).Take(4).ToArray();
+        if (BitConverter.IsLittleEndian)
+            Array.Reverse(bytes);
+        return BitConverter.ToSingle(bytes, 0);
     }
 
     private static byte[] Concat(params byte[][] parts) => parts.SelectMany(p => p).ToArray();

@@ -17,9 +17,9 @@ public class MainWindowTests
     });
 
     /// <summary>Opens the main window for a device, runs <paramref name="use"/> and closes it.</summary>
-    internal static void WithMainWindow(DeviceKind kind, Action<MainForm> use)
+    internal static void WithMainWindow(DeviceKind kind, Action<MainForm> use, UserRole role = UserRole.User)
     {
-        using var form = new MainForm(Registry.Get(kind), UserRole.User, new AuthenticationService(Registry));
+        using var form = new MainForm(Registry.Get(kind), role, new AuthenticationService(Registry));
         form.Show();
         Application.DoEvents();
         try

@@ -269,6 +269,8 @@ public class ShellConfigurationJobTests
             using var dialogs = Ui.AnswerDialogs(form, shown, file);
             Ui.Find<Button>(form, "btnReadConfig").PerformClick();
             Assert.True(Ui.PumpUntil(() => Ui.Find<Button>(form, "btnSaveConfig").Enabled, 60000));
+            // The read ends with a second pass for the snapshot: wait until the line is quiet.
+            Ui.PumpUntilQuiet(form);
             Ui.Find<Button>(form, "btnSaveConfig").PerformClick();
             Assert.True(Ui.PumpUntil(() => shown.Any(text => text.StartsWith("Готово"))), string.Join("\n", shown));
 

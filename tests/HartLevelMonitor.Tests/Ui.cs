@@ -19,6 +19,22 @@ internal static class Ui
 
     public static void Pump(int milliseconds) => PumpUntil(() => false, milliseconds);
 
+    /// <summary>Pumps until the window's log has not grown for two seconds.</summary>
+    public static void PumpUntilQuiet(Form form, int timeoutMs = 90000)
+    {
+        var quiet = Stopwatch.StartNew();
+        var length = -1;
+        PumpUntil(() =>
+        {
+            if (Log(form).Length != length)
+            {
+                length = Log(form).Length;
+                quiet.Restart();
+            }
+            return quiet.ElapsedMilliseconds > 2000;
+        }, timeoutMs);
+    }
+
     /// <summary>
     /// Closes every window the program opens over <paramref name="owner"/> (message boxes included)
     /// and records the text of its labels, until disposed.

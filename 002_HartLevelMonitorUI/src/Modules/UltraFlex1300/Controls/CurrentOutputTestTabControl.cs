@@ -412,7 +412,7 @@ public class CurrentOutputTestTabControl : BaseTabControl
 
         try
         {
-            var response = await HartDriver.SendCommandAsync(HartCommand.ReadDynamicVariables, DeviceAddress, null, 2000);
+            var response = await HartDriver.SendCommandAsync(HartCommand.ReadCurrentAndPercent, DeviceAddress, null, 2000);
             if (response == null)
             {
                 MessageBox.Show("Нет ответа от устройства", "Тест токового выхода",

@@ -75,9 +75,9 @@ public class GraphTabControl : BaseTabControl
         _writeThresholds = CreateButton("Записать", async () => await WriteThresholdsAsync(useDefaults: false));
         var resetThresholds = CreateButton("Сброс", async () => await WriteThresholdsAsync(useDefaults: true));
         panel.Controls.AddRange(new Control[] { readThresholds, _writeThresholds, resetThresholds });
-        ReadButtons.AddRange(new[] { _read, readThresholds });
-        WriteButtons.AddRange(new[] { _writeThresholds, resetThresholds });
-        UnlockWriteButton(resetThresholds);
+        // «Сброс» needs no read first: it follows the connection like the read buttons.
+        ReadButtons.AddRange(new[] { _read, readThresholds, resetThresholds });
+        WriteButtons.Add(_writeThresholds);
 
         _chart = new Chart { Dock = DockStyle.Fill, BackColor = Color.White };
         var area = new ChartArea("echoArea");
