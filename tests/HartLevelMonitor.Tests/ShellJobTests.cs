@@ -1,5 +1,6 @@
 using System.IO;
 using HartLevelMonitor.Core.Devices;
+using HartLevelMonitor.UI.Shell;
 using Xunit;
 using static HartLevelMonitor.Tests.MainWindowTests;
 
@@ -271,26 +272,62 @@ public class ShellConfigurationJobTests
             Assert.True(Ui.PumpUntil(() => Ui.Find<Button>(form, "btnSaveConfig").Enabled, 60000));
             // The read ends with a second pass for the snapshot: wait until the line is quiet.
             Ui.PumpUntilQuiet(form);
-            Ui.Find<Button>(form, "btnSaveConfig").PerformClick();
-            Assert.True(Ui.PumpUntil(() => shown.Any(text => text.StartsWith("Готово"))), string.Join("\n", shown));
-
-            // The file now says the polling address is 7; loading it and writing it sends that.
-            // Off the window's thread: its synchronization context would wait for this very thread.
-            Task.Run(async () =>
-            {
-                var snapshot = (await HartLevelMonitor.Core.Config.DeviceConfigSerializer.LoadAsync(file))!;
-                var index = snapshot.Parameters.FindIndex(p => p.Name == "Адрес HART");
-                snapshot.Parameters[index] = snapshot.Parameters[index] with { Value = "7" };
-                await HartLevelMonitor.Core.Config.DeviceConfigSerializer.SaveAsync(snapshot, file);
-            }).GetAwaiter().GetResult();
-            Ui.Find<Button>(form, "btnLoadConfig").PerformClick();
-            Assert.True(Ui.PumpUntil(() => shown.Any(text => text.StartsWith("Загрузка завершена"))), string.Join("\n", shown));
-            Ui.Find<Button>(form, "btnWriteConfig").PerformClick();
-            Assert.True(Ui.PumpUntil(() => shown.Any(text => text.StartsWith("Запись завершена")), 60000), string.Join("\n", shown));
+            // The file then says the polling address is 7; loading it and writing it sends that.
+            SaveEditLoadAndWrite(form, shown, file, "Адрес HART", "7");
             Ui.Find<Button>(form, "buttonReadHartAddress").PerformClick();
             Assert.True(Ui.PumpUntil(() => Ui.Log(form).Contains("Адрес HART прочитан: 7")));
         });
         File.Delete(file);
+    }
+
+    [Fact]
+    public void UrmPassportConfigurationIsSavedLoadedAndWritten()
+    {
+        var shown = new List<string>();
+        var file = Path.Combine(Path.GetTempPath(), $"config_{Guid.NewGuid():N}.json");
+        using var standIn = StandIn.Start("URM");
+        WithMainWindow(DeviceKind.Urm, form =>
+        {
+            using var dialogs = Ui.AnswerDialogs(form, shown, file);
+            Ui.Connect(form);
+            Assert.True(Ui.PumpUntil(() => Ui.Log(form).Contains("серийный №"), 30000));
+            Ui.Find<Button>(form, "btnReadConfig").PerformClick();
+            Assert.True(Ui.PumpUntil(() => shown.Any(text => text.StartsWith("Чтение завершено")), 60000), string.Join("\n", shown));
+            SaveEditLoadAndWrite(form, shown, file, "Message", "HELLO URM");
+
+            // Read from the device again and save: the file holds what was written.
+            shown.Clear();
+            File.Delete(file);
+            Ui.Find<Button>(form, "btnReadConfig").PerformClick();
+            Assert.True(Ui.PumpUntil(() => shown.Any(text => text.StartsWith("Чтение завершено")), 60000));
+            Ui.Find<Button>(form, "btnSaveConfig").PerformClick();
+            Assert.True(Ui.PumpUntil(() => shown.Any(text => text.StartsWith("Готово"))));
+        }, UserRole.Service);
+        var saved = Task.Run(() => HartLevelMonitor.Core.Config.DeviceConfigSerializer.LoadAsync(file)).GetAwaiter().GetResult()!;
+        Assert.Equal("HELLO URM", saved.Parameters.Single(p => p.Name == "Message").Value.Trim());
+        File.Delete(file);
+    }
+
+    /// <summary>
+    /// «Сохранить на диск», one parameter of the file changed as a user editing it would, then
+    /// «Загрузить с диска» and «Записать в устройство».
+    /// </summary>
+    private static void SaveEditLoadAndWrite(MainForm form, List<string> shown, string file, string name, string value)
+    {
+        Ui.Find<Button>(form, "btnSaveConfig").PerformClick();
+        Assert.True(Ui.PumpUntil(() => shown.Any(text => text.StartsWith("Готово"))), string.Join("\n", shown));
+        // Off the window's thread: its synchronization context would wait for this very thread.
+        Task.Run(async () =>
+        {
+            var snapshot = (await HartLevelMonitor.Core.Config.DeviceConfigSerializer.LoadAsync(file))!;
+            var index = snapshot.Parameters.FindIndex(p => p.Name == name);
+            snapshot.Parameters[index] = snapshot.Parameters[index] with { Value = value };
+            await HartLevelMonitor.Core.Config.DeviceConfigSerializer.SaveAsync(snapshot, file);
+        }).GetAwaiter().GetResult();
+        Ui.Find<Button>(form, "btnLoadConfig").PerformClick();
+        Assert.True(Ui.PumpUntil(() => shown.Any(text => text.StartsWith("Загрузка завершена"))), string.Join("\n", shown));
+        Ui.Find<Button>(form, "btnWriteConfig").PerformClick();
+        Assert.True(Ui.PumpUntil(() => shown.Any(text => text.StartsWith("Запись завершена")), 60000), string.Join("\n", shown));
     }
 
     [Fact]

@@ -1,0 +1,191 @@
+using System.Text.RegularExpressions;
+using System.Windows.Forms.DataVisualization.Charting;
+using HartLevelMonitor.Core.Devices;
+using HartLevelMonitor.UI.Modules.Urm.Controls;
+using HartLevelMonitor.UI.Shell;
+using Xunit;
+using static HartLevelMonitor.Tests.MainWindowTests;
+using static HartLevelMonitor.Tests.UltraFlexJobTests;
+
+namespace HartLevelMonitor.Tests;
+
+/// <summary>The URM module's tabs and services, as UrmDeviceModule builds them, against the stand-in.</summary>
+[Collection(DeviceLinkCollection.Name)]
+public class UrmJobTests
+{
+    [Fact]
+    public void PassportIsShownOnConnectAndReadAgain()
+    {
+        WithUrm(form =>
+        {
+            Assert.Equal("URM0001", Ui.Find<TextBox>(form, "textBoxSerialNumber").Text);
+            Assert.Equal("2.3.4", Ui.Find<TextBox>(form, "textBoxFirmwareVersion").Text);
+            var info = Descendants(form).OfType<UrmInfoTabControl>().Single();
+            Show(info);
+            Click(info, "Считать данные прибора");
+            // The read goes through the passport, checksum, clock, medium and interfaces again.
+            Assert.True(Ui.PumpUntil(() => Descendants(info).Any(c => c is Label && c.Text.StartsWith("прочитано в")), 60000));
+            Assert.Contains(Descendants(info), c => c.Text.Contains("URM0001"));
+        });
+    }
+
+    [Fact]
+    public void DeviceClockIsSetFromThePc()
+    {
+        WithUrm(form =>
+        {
+            var info = Descendants(form).OfType<UrmInfoTabControl>().Single();
+            Show(info);
+            Assert.True(Ui.PumpUntil(() => Descendants(info).OfType<Button>().Single(b => b.Text == "Установить с ПК").Enabled, 30000));
+            Click(info, "Установить с ПК");
+            Assert.True(Ui.PumpUntil(() => Ui.Log(form).Contains("Время прибора установлено по часам ПК."), 30000));
+            // The clock read back reaches the shell's date panel.
+            Assert.Equal(DateTime.Now.Day.ToString("00"), Ui.Find<TextBox>(form, "textBoxDay").Text);
+        });
+    }
+
+    [Fact]
+    public void ErrorsAreDecodedFromCommands48And128()
+    {
+        WithUrm(form =>
+        {
+            var errors = Descendants(form).OfType<UrmErrorsTabControl>().Single();
+            Show(errors);
+            Click(errors, "Обновить");
+            Assert.True(Ui.PumpUntil(() => Ui.Log(form).Contains("слово 0x00000005"), 30000));
+            Assert.Contains("УРМ cmd 48 статус-слово: 0x00000005", Ui.Log(form));
+            Click(errors, "Сброс ошибок");
+            Assert.True(Ui.PumpUntil(() => Regex.IsMatch(Ui.Log(form), "(ℹ️|✅|❌) УРМ: .*[Сс]брос"), 30000));
+        }, extra: "--status48 05000000");
+    }
+
+    [Fact]
+    public void CurrentLoopSettingsAreWrittenAndReadBack()
+    {
+        WithUrm(form =>
+        {
+            var loop = Descendants(form).OfType<UrmCurrentLoopSettingsControl>().Single();
+            Show(loop);
+            Click(loop, "Считать");
+            Assert.True(Ui.PumpUntil(() => Ui.Log(form).Contains("Токовая петля: шкала"), 30000));
+            var boxes = Descendants(loop).OfType<TextBox>().Where(box => !box.ReadOnly).ToArray();
+            boxes[0].Text = "25";
+            boxes[1].Text = "500";
+            Descendants(loop).OfType<ComboBox>().First().SelectedIndex = 1;
+            Click(loop, "Записать");
+            // After the write the device offers a restart, which the test accepts: the link drops
+            // and the settings are read back after a new connect.
+            Assert.True(Ui.PumpUntil(() => Ui.Log(form).Contains("Прибор перезагружается. Связь разорвана."), 60000));
+            Assert.Contains("усреднение 500 мс, режим", Ui.Log(form));
+            if (Ui.Find<Button>(form, "buttonConnect").Text == "Отключить")
+                Ui.Find<Button>(form, "buttonConnect").PerformClick();
+            Assert.True(Ui.PumpUntil(() => Ui.Find<Button>(form, "buttonConnect").Text == "Подключить"));
+            Ui.Connect(form);
+            boxes[0].Text = "";
+            Show(loop);
+            Assert.True(Ui.PumpUntil(() => Descendants(loop).OfType<Button>().Single(b => b.Text == "Считать").Enabled, 30000));
+            Click(loop, "Считать");
+            Assert.True(Ui.PumpUntil(() => Regex.Matches(Ui.Log(form), "Токовая петля: шкала 25.*усреднение 500 мс прочитаны").Count == 1, 30000));
+            Assert.Equal(1, Descendants(loop).OfType<ComboBox>().First().SelectedIndex);
+        });
+    }
+
+    [Fact]
+    public void UltrasoundSignalIsReadSearchedAndZeroCalibrated()
+    {
+        WithUrm(form =>
+        {
+            var signal = Descendants(form).OfType<UrmUltrasoundSignalControl>().Single();
+            Show(signal);
+            Click(signal, "Считать");
+            Assert.True(Ui.PumpUntil(() => Ui.Log(form).Contains("УЗ-сигнал: параметры прочитаны."), 30000));
+            // The device answers «busy» for a while before the search and the calibration end.
+            Click(signal, "Поиск сигнала");
+            Assert.True(Ui.PumpUntil(() => Ui.Log(form).Contains("УЗ-сигнал: поиск сигнала запущен."), 30000));
+            Assert.True(Ui.PumpUntil(() => Descendants(signal).OfType<Button>().Single(b => b.Text == "Калибровка нуля").Enabled));
+            Click(signal, "Калибровка нуля");
+            Assert.True(Ui.PumpUntil(() => Ui.Log(form).Contains("УЗ-сигнал: калибровка нуля выполнена."), 30000));
+        });
+    }
+
+    [Fact]
+    public void DeviceJournalsAreReadAndErased()
+    {
+        WithUrm(form =>
+        {
+            var journals = Descendants(form).OfType<UrmJournalsTabControl>().Single();
+            Show(journals);
+            Click(journals, "Считать измерения");
+            Assert.True(Ui.PumpUntil(() => Ui.Log(form).Contains("из прибора прочитано 3 зап."), 60000));
+            Click(journals, "Стереть на приборе: измерения");
+            Assert.True(Ui.PumpUntil(() => Ui.Log(form).Contains("журнал в приборе очищен"), 30000));
+            Click(journals, "Считать измерения");
+            Assert.True(Ui.PumpUntil(() => Ui.Log(form).Contains("из прибора прочитано 0 зап."), 30000));
+        });
+    }
+
+    [Fact]
+    public void EchogramChannelIsReadForwardAndReverse()
+    {
+        WithUrm(form =>
+        {
+            var echogram = Descendants(form).OfType<UrmEchogramTabControl>().Single();
+            Show(echogram);
+            // Channel 1's chart is the first of the three.
+            var chart = Descendants(echogram).OfType<Chart>().First();
+            Click(echogram, "Канал 1");
+            Assert.True(Ui.PumpUntil(() => chart.Series.Count(series => series.Points.Count == 320) >= 2, 120000));
+        });
+    }
+
+    [Fact]
+    public void MeasuredValuesAndFlowChartFollowCommand3()
+    {
+        WithUrm(form =>
+        {
+            var chart = Descendants(Descendants(form).OfType<UrmFlowChartTabControl>().Single()).OfType<Chart>().First();
+            Assert.True(Ui.PumpUntil(() => chart.Series.Any(series => series.Points.Count >= 2), 30000));
+            // The flow is the first variable of command 3 (1.5 m³/h), the loop current 12 mA.
+            Assert.Contains(Descendants(form).OfType<Label>(), label => label.Text.Replace(',', '.') == "1.500 м³/ч");
+            Assert.Contains(Descendants(form).OfType<Label>(), label => label.Text.Replace(',', '.') == "12.000 мА");
+        }, UserRole.User);
+    }
+
+    [Fact]
+    public void CurrentLoopTestStartsAndStops()
+    {
+        WithUrm(form =>
+        {
+            // The current-loop test is the first page of the testing tab.
+            var toggle = Descendants(Descendants(form).OfType<UrmTestingTabControl>().Single()).OfType<Button>().First(b => b.Text == "Запустить");
+            Show(toggle);
+            toggle.PerformClick();
+            Assert.True(Ui.PumpUntil(() => Ui.Log(form).Contains("тест запущен."), 30000));
+            Ui.PumpUntil(() => toggle.Enabled);
+            toggle.PerformClick();
+            Assert.True(Ui.PumpUntil(() => Ui.Log(form).Contains("тест остановлен."), 30000));
+        });
+    }
+
+    /// <summary>The URM window in the service role, connected, once the passport read after the connect is done.</summary>
+    private static void WithUrm(Action<MainForm> use, UserRole role = UserRole.Service, string extra = "")
+    {
+        using var standIn = StandIn.Start("URM", extra: extra);
+        WithMainWindow(DeviceKind.Urm, form =>
+        {
+            using (Ui.AnswerDialogs(form, new List<string>()))
+            {
+                Ui.Connect(form);
+                Assert.True(Ui.PumpUntil(() => Ui.Log(form).Contains("серийный № URM0001"), 30000));
+                use(form);
+            }
+        }, role);
+    }
+
+    private static void Click(Control parent, string text)
+    {
+        var buttons = Descendants(parent).OfType<Button>().ToArray();
+        Assert.True(buttons.Any(b => b.Text == text && b.Visible), text + " not in: " + string.Join(", ", buttons.Select(b => $"{b.Text}/{b.Visible}/{b.Enabled}")));
+        buttons.Single(b => b.Text == text && b.Visible).PerformClick();
+    }
+}
