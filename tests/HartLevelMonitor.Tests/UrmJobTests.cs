@@ -121,6 +121,16 @@ public class UrmJobTests
             Assert.True(Ui.PumpUntil(() => Ui.Log(form).Contains("журнал в приборе очищен"), 30000));
             Click(journals, "Считать измерения");
             Assert.True(Ui.PumpUntil(() => Ui.Log(form).Contains("из прибора прочитано 0 зап."), 30000));
+
+            // Accumulation by the program from its own polling.
+            Descendants(journals).OfType<ComboBox>().First().SelectedIndex = 1;
+            Click(journals, "Старт");
+            Assert.True(Ui.PumpUntil(() => Ui.Log(form).Contains("Журналы: накопление запущено"), 10000));
+            Ui.Pump(3000);
+            Click(journals, "Стоп");
+            Assert.Contains("Журналы: накопление остановлено.", Ui.Log(form));
+            Click(journals, "Очистить");
+            Assert.Contains("Журналы: накопленные программой записи очищены", Ui.Log(form));
         });
     }
 
@@ -152,18 +162,46 @@ public class UrmJobTests
     }
 
     [Fact]
-    public void CurrentLoopTestStartsAndStops()
+    public void CurrentLoopCalibrationIsReadAppliedAndReset()
     {
         WithUrm(form =>
         {
-            // The current-loop test is the first page of the testing tab.
-            var toggle = Descendants(Descendants(form).OfType<UrmTestingTabControl>().Single()).OfType<Button>().First(b => b.Text == "Запустить");
-            Show(toggle);
+            var page = TestPages(form)[0];
+            Show(page);
+            Click(page, "Считать");
+            Assert.True(Ui.PumpUntil(() => Ui.Log(form).Contains("Токовая петля: коэффициенты прочитаны."), 30000));
+            Click(page, "Рассчитать");
+            Assert.Contains("Токовая петля: коэффициенты рассчитаны.", Ui.Log(form));
+            Click(page, "Применить");
+            Assert.True(Ui.PumpUntil(() => Ui.Log(form).Contains("Токовая петля: коэффициенты записаны."), 30000));
+            Assert.True(Ui.PumpUntil(() => Descendants(page).OfType<Button>().Single(b => b.Text == "Сбросить").Enabled, 30000));
+            Click(page, "Сбросить");
+            Assert.True(Ui.PumpUntil(() => Ui.Log(form).Contains("Токовая петля: коэффициенты сброшены."), 30000));
+        });
+    }
+
+    [Theory]
+    [InlineData(0)]
+    [InlineData(1)]
+    [InlineData(2)]
+    [InlineData(3)]
+    public void OutputTestStartsAndStops(int pageIndex)
+    {
+        WithUrm(form =>
+        {
+            var page = TestPages(form)[pageIndex];
+            Show(page);
+            // Current loop, frequency and pulse take a value from a list, flow a typed number.
+            if (Descendants(page).OfType<ComboBox>().FirstOrDefault() is { } choices)
+                choices.SelectedIndex = 0;
+            else
+                Descendants(page).OfType<TextBox>().First(box => !box.ReadOnly).Text = "1.5";
+            var toggle = Descendants(page).OfType<Button>().Single(b => b.Text == "Запустить");
             toggle.PerformClick();
-            Assert.True(Ui.PumpUntil(() => Ui.Log(form).Contains("тест запущен."), 30000));
+            Assert.True(Ui.PumpUntil(() => Ui.Log(form).Contains(": тест запущен."), 30000));
             Ui.PumpUntil(() => toggle.Enabled);
             toggle.PerformClick();
-            Assert.True(Ui.PumpUntil(() => Ui.Log(form).Contains("тест остановлен."), 30000));
+            Assert.True(Ui.PumpUntil(() => Ui.Log(form).Contains(": тест остановлен."), 30000));
         });
     }
 
@@ -181,6 +219,10 @@ public class UrmJobTests
             }
         }, role);
     }
+
+    /// <summary>The blocks of the testing tab: current loop, then frequency, pulse and flow.</summary>
+    private static UrmOutputSettingsControl[] TestPages(MainForm form) =>
+        Descendants(Descendants(form).OfType<UrmTestingTabControl>().Single()).OfType<UrmOutputSettingsControl>().ToArray();
 
     private static void Click(Control parent, string text)
     {
