@@ -90,6 +90,26 @@ public class UrmJobTests
         });
     }
 
+    [Theory]
+    [InlineData(typeof(UrmFrequencyOutputSettingsControl))]
+    [InlineData(typeof(UrmPulseOutputSettingsControl))]
+    [InlineData(typeof(UrmLogicOutputSettingsControl))]
+    [InlineData(typeof(UrmDisplaySettingsControl))]
+    [InlineData(typeof(UrmServiceSettingsControl))]
+    public void SettingsGroupIsReadFromTheDevice(Type group)
+    {
+        WithUrm(form =>
+        {
+            var settings = Descendants(form).OfType<UrmOutputSettingsControl>().Single(control => control.GetType() == group);
+            Show(settings);
+            var write = Descendants(settings).OfType<Button>().Single(b => b.Text == "Записать");
+            Assert.False(write.Enabled);
+            Click(settings, "Считать");
+            // A read that succeeded unlocks the write.
+            Assert.True(Ui.PumpUntil(() => write.Enabled, 60000), Ui.Log(form).Substring(Math.Max(0, Ui.Log(form).Length - 1500)));
+        });
+    }
+
     [Fact]
     public void UltrasoundSignalIsReadSearchedAndZeroCalibrated()
     {
