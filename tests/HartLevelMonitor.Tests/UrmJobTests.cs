@@ -59,39 +59,43 @@ public class UrmJobTests
         }, extra: "--status48 05000000");
     }
 
-    [Fact]
-    public void CurrentLoopSettingsAreWrittenAndReadBack()
+    [Theory]
+    [InlineData(typeof(UrmCurrentLoopSettingsControl), "25|500", "Токовая петля: шкала 25[.,0]*, усреднение 500 мс прочитаны")]
+    [InlineData(typeof(UrmFrequencyOutputSettingsControl), "1000|500|25", "Частотный выход: Fmax 1000 Гц, усреднение 500 мс, шкала 25[.,0]*, интерфейс")]
+    public void OutputSettingsAreWrittenAndReadBack(Type group, string values, string readBack)
     {
         WithUrm(form =>
         {
-            var loop = Descendants(form).OfType<UrmCurrentLoopSettingsControl>().Single();
-            Show(loop);
-            Click(loop, "Считать");
-            Assert.True(Ui.PumpUntil(() => Ui.Log(form).Contains("Токовая петля: шкала"), 30000));
-            var boxes = Descendants(loop).OfType<TextBox>().Where(box => !box.ReadOnly).ToArray();
-            boxes[0].Text = "25";
-            boxes[1].Text = "500";
-            Descendants(loop).OfType<ComboBox>().First().SelectedIndex = 1;
-            Click(loop, "Записать");
+            var settings = Descendants(form).OfType<UrmOutputSettingsControl>().Single(control => control.GetType() == group);
+            var write = Descendants(settings).OfType<Button>().Single(b => b.Text == "Записать");
+            Show(settings);
+            Click(settings, "Считать");
+            Assert.True(Ui.PumpUntil(() => write.Enabled, 30000));
+            var boxes = Descendants(settings).OfType<TextBox>().Where(box => !box.ReadOnly).ToArray();
+            foreach (var (box, value) in boxes.Zip(values.Split('|'), (box, value) => (box, value)))
+                box.Text = value;
+            var mode = Descendants(settings).OfType<ComboBox>().First();
+            mode.SelectedIndex = 1;
+            Click(settings, "Записать");
             // After the write the device offers a restart, which the test accepts: the link drops
             // and the settings are read back after a new connect.
             Assert.True(Ui.PumpUntil(() => Ui.Log(form).Contains("Прибор перезагружается. Связь разорвана."), 60000));
-            Assert.Contains("усреднение 500 мс, режим", Ui.Log(form));
             if (Ui.Find<Button>(form, "buttonConnect").Text == "Отключить")
                 Ui.Find<Button>(form, "buttonConnect").PerformClick();
             Assert.True(Ui.PumpUntil(() => Ui.Find<Button>(form, "buttonConnect").Text == "Подключить"));
             Ui.Connect(form);
             boxes[0].Text = "";
-            Show(loop);
-            Assert.True(Ui.PumpUntil(() => Descendants(loop).OfType<Button>().Single(b => b.Text == "Считать").Enabled, 30000));
-            Click(loop, "Считать");
-            Assert.True(Ui.PumpUntil(() => Regex.Matches(Ui.Log(form), "Токовая петля: шкала 25.*усреднение 500 мс прочитаны").Count == 1, 30000));
-            Assert.Equal(1, Descendants(loop).OfType<ComboBox>().First().SelectedIndex);
+            mode.SelectedIndex = -1;
+            Show(settings);
+            Assert.True(Ui.PumpUntil(() => Descendants(settings).OfType<Button>().Single(b => b.Text == "Считать").Enabled, 30000));
+            int mark = Ui.Log(form).Length;
+            Click(settings, "Считать");
+            Assert.True(Ui.PumpUntil(() => Regex.IsMatch(Ui.Log(form).Substring(mark), readBack), 30000), Ui.Log(form).Substring(mark));
+            Assert.Equal(1, mode.SelectedIndex);
         });
     }
 
     [Theory]
-    [InlineData(typeof(UrmFrequencyOutputSettingsControl))]
     [InlineData(typeof(UrmPulseOutputSettingsControl))]
     [InlineData(typeof(UrmLogicOutputSettingsControl))]
     [InlineData(typeof(UrmDisplaySettingsControl))]
