@@ -178,7 +178,7 @@ internal sealed partial class Device
         _memory[0x01057D] = errors[0];
         _memory[0x01057E] = errors[1];
         _options = options;
-        StartUrm(options);
+        StartUrm();
     }
 
     private readonly Dictionary<string, string> _options;

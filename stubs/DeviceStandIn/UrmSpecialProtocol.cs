@@ -22,7 +22,7 @@ internal sealed partial class Device
     private byte[]? _pending;
     private DateTime _pendingReady;
 
-    private void StartUrm(Dictionary<string, string> options)
+    private void StartUrm()
     {
         // Three measurement records and two error records, one hour apart.
         for (uint i = 0; i < 3; i++)
