@@ -177,13 +177,11 @@ internal sealed partial class Device
         var errors = HexBytes(Option(options, "errors", "0000"));
         _memory[0x01057D] = errors[0];
         _memory[0x01057E] = errors[1];
-        _options = options;
+        _urmSerial = Option(options, "serial", "URM0001");
         StartUrm();
     }
 
-    private readonly Dictionary<string, string> _options;
-
-    private string Option(string name, string fallback) => Option(_options, name, fallback);
+    private readonly string _urmSerial;
 
     public string Name { get; }
 

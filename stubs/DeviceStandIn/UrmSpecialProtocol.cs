@@ -120,7 +120,7 @@ internal sealed partial class Device
 
     private string PassportString(byte item) => item switch
     {
-        0 => Option("serial", "URM0001"),
+        0 => _urmSerial,
         2 => "1.2 (b3)",
         3 => "PO 2.3.4",
         4 => "TDC 1.0 (a)",
