@@ -41,9 +41,9 @@ internal static class Ui
     /// </summary>
     /// <remarks>
     /// A file dialog is answered with <paramref name="fileName"/> when one is given, and a question
-    /// with «Yes».
+    /// with «Yes»; a window that <paramref name="answer"/> takes is left to it.
     /// </remarks>
-    public static IDisposable AnswerDialogs(Form owner, List<string> shown, string? fileName = null)
+    public static IDisposable AnswerDialogs(Form owner, List<string> shown, string? fileName = null, Func<Form, bool>? answer = null)
     {
         var timer = new System.Windows.Forms.Timer { Interval = 100 };
         timer.Tick += (_, _) =>
@@ -54,6 +54,8 @@ internal static class Ui
                 var name = All(form).OfType<ComboBox>().FirstOrDefault(box => box.DropDownStyle == ComboBoxStyle.DropDown);
                 var accept = All(form).OfType<Button>().FirstOrDefault(button => button.Text is "Save" or "Open" or "&Save" or "&Open");
                 var yes = All(form).OfType<Button>().FirstOrDefault(button => button.Text is "Yes" or "&Yes");
+                if (answer != null && answer(form))
+                    continue;
                 if (fileName != null && name != null && accept != null)
                 {
                     name.Text = fileName;

@@ -30,17 +30,29 @@ public class UrmJobTests
     }
 
     [Fact]
-    public void DeviceClockIsSetFromThePc()
+    public void DeviceClockIsSetByHandAndFromThePc()
     {
+        var chosen = new DateTime(2031, 5, 6, 7, 8, 9);
         WithUrm(form =>
         {
             var info = Descendants(form).OfType<UrmInfoTabControl>().Single();
             Show(info);
             Assert.True(Ui.PumpUntil(() => Descendants(info).OfType<Button>().Single(b => b.Text == "Установить с ПК").Enabled, 30000));
+            // «Вручную» opens the time form; the time the device holds after the write is read back.
+            Descendants(info).OfType<CheckBox>().Single(box => box.Text == "Вручную").Checked = true;
+            Assert.True(Ui.PumpUntil(() => Ui.Log(form).Contains("Время прибора установлено вручную."), 30000));
+            Assert.Contains(Descendants(info), c => c.Text.StartsWith("06.05.2031 07:08:09"));
             Click(info, "Установить с ПК");
             Assert.True(Ui.PumpUntil(() => Ui.Log(form).Contains("Время прибора установлено по часам ПК."), 30000));
             // The clock read back reaches the shell's date panel.
             Assert.Equal(DateTime.Now.Day.ToString("00"), Ui.Find<TextBox>(form, "textBoxDay").Text);
+        }, answer: dialog =>
+        {
+            if (dialog is not UrmManualDeviceTimeForm)
+                return false;
+            Descendants(dialog).OfType<DateTimePicker>().Single().Value = chosen;
+            Click(dialog, "Записать");
+            return true;
         });
     }
 
@@ -230,12 +242,12 @@ public class UrmJobTests
     }
 
     /// <summary>The URM window in the service role, connected, once the passport read after the connect is done.</summary>
-    private static void WithUrm(Action<MainForm> use, UserRole role = UserRole.Service, string extra = "")
+    private static void WithUrm(Action<MainForm> use, UserRole role = UserRole.Service, string extra = "", Func<Form, bool>? answer = null)
     {
         using var standIn = StandIn.Start("URM", extra: extra);
         WithMainWindow(DeviceKind.Urm, form =>
         {
-            using (Ui.AnswerDialogs(form, new List<string>()))
+            using (Ui.AnswerDialogs(form, new List<string>(), answer: answer))
             {
                 Ui.Connect(form);
                 Assert.True(Ui.PumpUntil(() => Ui.Log(form).Contains("серийный № URM0001"), 30000));
