@@ -11,8 +11,8 @@ namespace DeviceStandIn;
 internal sealed partial class Device
 {
     private readonly Dictionary<byte, uint> _cells = new();
-    private Dictionary<byte, uint> _standardCells = new();
     private readonly Dictionary<byte, uint> _ultrasound = new() { [1] = 20, [2] = 30, [3] = 100, [4] = 1000, [5] = 4, [6] = 12, [8] = 50 };
+    private Dictionary<byte, uint> _standardUltrasound = new();
     private readonly List<byte[]> _measurementJournal = new();
     private readonly List<byte[]> _errorJournal = new();
     private uint _clock = (uint)DateTimeOffset.UtcNow.ToUnixTimeSeconds();
@@ -29,7 +29,7 @@ internal sealed partial class Device
             _measurementJournal.Add(Concat(U32(_clock - 3600 * (3 - i)), U32(1000 * (i + 1)), U32(250 * i)));
         for (uint i = 0; i < 2; i++)
             _errorJournal.Add(Concat(U32(_clock - 1800 * (2 - i)), new byte[] { 1, (byte)(10 + i) }, U32(1u << (int)i), new byte[] { 0, 0 }));
-        _standardCells = new Dictionary<byte, uint>(_cells);
+        _standardUltrasound = new Dictionary<byte, uint>(_ultrasound);
     }
 
     private uint ErrorWord => BitConverter.ToUInt32(_status48, 0);
@@ -70,13 +70,14 @@ internal sealed partial class Device
             case (2, 0x05):
                 _cells[Arg(2)] = Word(3);
                 return Concat(path2, new byte[] { 0, Arg(2) });
+            // The standard copy is of section 3, the ultrasound parameters.
             case (2, 0x03):
-                _cells.Clear();
-                foreach (var pair in _standardCells)
-                    _cells[pair.Key] = pair.Value;
+                _ultrasound.Clear();
+                foreach (var pair in _standardUltrasound)
+                    _ultrasound[pair.Key] = pair.Value;
                 return Concat(path2, new byte[] { 0, Arg(2) });
             case (2, 0x08):
-                _standardCells = new Dictionary<byte, uint>(_cells);
+                _standardUltrasound = new Dictionary<byte, uint>(_ultrasound);
                 return Concat(path2, new byte[] { 0, Arg(2) });
             case (2, 0x0C):
                 var journal = Arg(2) == 1 ? _measurementJournal : _errorJournal;

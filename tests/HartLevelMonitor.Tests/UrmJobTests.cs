@@ -1,3 +1,5 @@
+using System.Globalization;
+using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Windows.Forms.DataVisualization.Charting;
 using HartLevelMonitor.Core.Devices;
@@ -72,75 +74,97 @@ public class UrmJobTests
     }
 
     [Theory]
-    [InlineData(typeof(UrmCurrentLoopSettingsControl), "25|500", "Токовая петля: шкала 25[.,0]*, усреднение 500 мс прочитаны")]
-    [InlineData(typeof(UrmFrequencyOutputSettingsControl), "1000|500|25", "Частотный выход: Fmax 1000 Гц, усреднение 500 мс, шкала 25[.,0]*, интерфейс")]
-    public void OutputSettingsAreWrittenAndReadBack(Type group, string values, string readBack)
+    [InlineData(typeof(UrmCurrentLoopSettingsControl), "25|500", true)]
+    [InlineData(typeof(UrmFrequencyOutputSettingsControl), "1000|500|25", true)]
+    [InlineData(typeof(UrmPulseOutputSettingsControl), "10|200|500|700", true)]
+    [InlineData(typeof(UrmLogicOutputSettingsControl), "", false)]
+    [InlineData(typeof(UrmDisplaySettingsControl), "120", true)]
+    [InlineData(typeof(UrmServiceSettingsControl), "0.5|0.3|0.2|100|110|120|-5|6|7|50|1.5|10|200|20|8|0.5|100|500|0.1|1480", true)]
+    [InlineData(typeof(UrmUltrasoundSignalControl), "40|300|20|1000|4", false)]
+    public void SettingsAreChangedWrittenAndReadBack(Type group, string values, bool offersReboot)
     {
         WithUrm(form =>
         {
             var settings = Descendants(form).OfType<UrmOutputSettingsControl>().Single(control => control.GetType() == group);
+            var read = Descendants(settings).OfType<Button>().Single(b => b.Text == "Считать");
             var write = Descendants(settings).OfType<Button>().Single(b => b.Text == "Записать");
             Show(settings);
-            Click(settings, "Считать");
-            Assert.True(Ui.PumpUntil(() => write.Enabled, 30000));
-            var boxes = Descendants(settings).OfType<TextBox>().Where(box => !box.ReadOnly).ToArray();
-            foreach (var (box, value) in boxes.Zip(values.Split('|'), (box, value) => (box, value)))
-                box.Text = value;
-            var mode = Descendants(settings).OfType<ComboBox>().First();
-            mode.SelectedIndex = 1;
-            Click(settings, "Записать");
-            // After the write the device offers a restart, which the test accepts: the link drops
-            // and the settings are read back after a new connect.
-            Assert.True(Ui.PumpUntil(() => Ui.Log(form).Contains("Прибор перезагружается. Связь разорвана."), 60000));
-            if (Ui.Find<Button>(form, "buttonConnect").Text == "Отключить")
-                Ui.Find<Button>(form, "buttonConnect").PerformClick();
-            Assert.True(Ui.PumpUntil(() => Ui.Find<Button>(form, "buttonConnect").Text == "Подключить"));
-            Ui.Connect(form);
-            boxes[0].Text = "";
-            mode.SelectedIndex = -1;
-            Show(settings);
-            Assert.True(Ui.PumpUntil(() => Descendants(settings).OfType<Button>().Single(b => b.Text == "Считать").Enabled, 30000));
-            int mark = Ui.Log(form).Length;
-            Click(settings, "Считать");
-            Assert.True(Ui.PumpUntil(() => Regex.IsMatch(Ui.Log(form).Substring(mark), readBack), 30000), Ui.Log(form).Substring(mark));
-            Assert.Equal(1, mode.SelectedIndex);
-        });
-    }
-
-    [Theory]
-    [InlineData(typeof(UrmPulseOutputSettingsControl))]
-    [InlineData(typeof(UrmLogicOutputSettingsControl))]
-    [InlineData(typeof(UrmDisplaySettingsControl))]
-    [InlineData(typeof(UrmServiceSettingsControl))]
-    public void SettingsGroupIsReadFromTheDevice(Type group)
-    {
-        WithUrm(form =>
-        {
-            var settings = Descendants(form).OfType<UrmOutputSettingsControl>().Single(control => control.GetType() == group);
-            Show(settings);
-            var write = Descendants(settings).OfType<Button>().Single(b => b.Text == "Записать");
+            // The write stays locked until a read has succeeded.
             Assert.False(write.Enabled);
-            Click(settings, "Считать");
-            // A read that succeeded unlocks the write.
-            Assert.True(Ui.PumpUntil(() => write.Enabled, 60000), Ui.Log(form).Substring(Math.Max(0, Ui.Log(form).Length - 1500)));
+            read.PerformClick();
+            Assert.True(Ui.PumpUntil(() => write.Enabled, 60000));
+
+            // Each field gets its value, each check box is turned over and a choice list takes its second item.
+            var boxes = Descendants(settings).OfType<TextBox>().Where(box => !box.ReadOnly).ToArray();
+            var typed = values.Split(new[] { '|' }, StringSplitOptions.RemoveEmptyEntries);
+            Assert.Equal(typed.Length, boxes.Length);
+            foreach (var (box, value) in boxes.Zip(typed, (box, value) => (box, value)))
+                box.Text = value;
+            var checks = Descendants(settings).OfType<CheckBox>().ToArray();
+            foreach (var check in checks)
+                check.Checked = !check.Checked;
+            var ticked = checks.Select(check => check.Checked).ToArray();
+            var choice = Descendants(settings).OfType<ComboBox>().FirstOrDefault();
+            if (choice != null)
+                choice.SelectedIndex = 1;
+            int mark = Ui.Log(form).Length;
+            write.PerformClick();
+            // A restart the device offers after the write is accepted: the link drops, and the
+            // settings are read back after a new connect.
+            Assert.True(Ui.PumpUntil(() => Ui.Log(form).Substring(mark).Contains(offersReboot ? "Прибор перезагружается. Связь разорвана." : "записан"), 60000),
+                Ui.Log(form).Substring(mark));
+            if (offersReboot)
+            {
+                if (Ui.Find<Button>(form, "buttonConnect").Text == "Отключить")
+                    Ui.Find<Button>(form, "buttonConnect").PerformClick();
+                Assert.True(Ui.PumpUntil(() => Ui.Find<Button>(form, "buttonConnect").Text == "Подключить"));
+                Ui.Connect(form);
+                Show(settings);
+            }
+
+            foreach (var box in boxes)
+                box.Text = "";
+            foreach (var check in checks)
+                check.Checked = false;
+            if (choice != null)
+                choice.SelectedIndex = -1;
+            Assert.True(Ui.PumpUntil(() => read.Enabled, 30000));
+            mark = Ui.Log(form).Length;
+            read.PerformClick();
+            Assert.True(Ui.PumpUntil(() => read.Enabled && write.Enabled, 30000), Ui.Log(form).Substring(mark));
+            Assert.Equal(typed.Select(Number), boxes.Select(box => Number(box.Text)));
+            Assert.Equal(ticked, checks.Select(check => check.Checked));
+            Assert.Equal(choice == null ? -1 : 1, choice?.SelectedIndex ?? -1);
         });
     }
 
     [Fact]
-    public void UltrasoundSignalIsReadSearchedAndZeroCalibrated()
+    public void UltrasoundSignalIsSearchedCalibratedAndResetToStandard()
     {
         WithUrm(form =>
         {
             var signal = Descendants(form).OfType<UrmUltrasoundSignalControl>().Single();
             Show(signal);
-            Click(signal, "Считать");
-            Assert.True(Ui.PumpUntil(() => Ui.Log(form).Contains("УЗ-сигнал: параметры прочитаны."), 30000));
             // The device answers «busy» for a while before the search and the calibration end.
             Click(signal, "Поиск сигнала");
             Assert.True(Ui.PumpUntil(() => Ui.Log(form).Contains("УЗ-сигнал: поиск сигнала запущен."), 30000));
             Assert.True(Ui.PumpUntil(() => Descendants(signal).OfType<Button>().Single(b => b.Text == "Калибровка нуля").Enabled));
             Click(signal, "Калибровка нуля");
             Assert.True(Ui.PumpUntil(() => Ui.Log(form).Contains("УЗ-сигнал: калибровка нуля выполнена."), 30000));
+
+            // The settings read are saved as the standard, changed on the device, and loaded back.
+            var threshold = Descendants(signal).OfType<TextBox>().First(box => !box.ReadOnly);
+            Click(signal, "Считать");
+            Assert.True(Ui.PumpUntil(() => Ui.Log(form).Contains("УЗ-сигнал: параметры прочитаны."), 30000));
+            var standard = threshold.Text;
+            Standard(signal, "Сохранить как стандартные");
+            Assert.True(Ui.PumpUntil(() => Ui.Log(form).Contains("УЗ-сигнал: текущие настройки сохранены как стандартные."), 30000));
+            threshold.Text = "45";
+            Click(signal, "Записать");
+            Assert.True(Ui.PumpUntil(() => Ui.Log(form).Contains("УЗ-сигнал: параметры записаны."), 30000));
+            Standard(signal, "Загрузить стандартные");
+            Assert.True(Ui.PumpUntil(() => Ui.Log(form).Contains("УЗ-сигнал: загружены стандартные настройки."), 30000));
+            Assert.Equal(standard, threshold.Text);
         });
     }
 
@@ -153,6 +177,8 @@ public class UrmJobTests
             Show(journals);
             Click(journals, "Считать измерения");
             Assert.True(Ui.PumpUntil(() => Ui.Log(form).Contains("из прибора прочитано 3 зап."), 60000));
+            Click(journals, "Считать ошибки");
+            Assert.True(Ui.PumpUntil(() => Ui.Log(form).Contains("из прибора прочитано 2 зап."), 60000));
             Click(journals, "Стереть на приборе: измерения");
             Assert.True(Ui.PumpUntil(() => Ui.Log(form).Contains("журнал в приборе очищен"), 30000));
             Click(journals, "Считать измерения");
@@ -259,6 +285,17 @@ public class UrmJobTests
     /// <summary>The blocks of the testing tab: current loop, then frequency, pulse and flow.</summary>
     private static UrmOutputSettingsControl[] TestPages(MainForm form) =>
         Descendants(Descendants(form).OfType<UrmTestingTabControl>().Single()).OfType<UrmOutputSettingsControl>().ToArray();
+
+    /// <summary>Opens the menu of «Стандартные настройки» and chooses <paramref name="item"/>.</summary>
+    private static void Standard(UrmUltrasoundSignalControl signal, string item)
+    {
+        var menu = (ContextMenuStrip)typeof(UrmUltrasoundSignalControl).GetField("_standardMenu", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(signal)!;
+        Click(signal, "Стандартные настройки");
+        Assert.True(menu.Visible);
+        menu.Items.Cast<ToolStripItem>().Single(menuItem => menuItem.Text == item).PerformClick();
+    }
+
+    private static double Number(string text) => Math.Round(double.Parse(text.Replace(',', '.'), CultureInfo.InvariantCulture), 4);
 
     private static void Click(Control parent, string text)
     {
