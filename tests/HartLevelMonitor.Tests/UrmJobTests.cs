@@ -134,7 +134,8 @@ public class UrmJobTests
             Assert.True(Ui.PumpUntil(() => read.Enabled && write.Enabled, 30000), Ui.Log(form).Substring(mark));
             Assert.Equal(typed.Select(Number), boxes.Select(box => Number(box.Text)));
             Assert.Equal(ticked, checks.Select(check => check.Checked));
-            Assert.Equal(choice == null ? -1 : 1, choice?.SelectedIndex ?? -1);
+            if (choice != null)
+                Assert.Equal(1, choice.SelectedIndex);
         });
     }
 
