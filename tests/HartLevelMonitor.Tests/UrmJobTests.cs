@@ -94,15 +94,18 @@ public class UrmJobTests
             read.PerformClick();
             Assert.True(Ui.PumpUntil(() => write.Enabled, 60000));
 
-            // Each field gets its value, each check box is turned over and a choice list takes its second item.
+            // Each field gets its value, each check box the opposite of what was read (the logic level
+            // boxes exclude each other, so they are set from the read state) and a choice list its
+            // second item.
             var boxes = Descendants(settings).OfType<TextBox>().Where(box => !box.ReadOnly).ToArray();
             var typed = values.Split(new[] { '|' }, StringSplitOptions.RemoveEmptyEntries);
             Assert.Equal(typed.Length, boxes.Length);
             foreach (var (box, value) in boxes.Zip(typed, (box, value) => (box, value)))
                 box.Text = value;
             var checks = Descendants(settings).OfType<CheckBox>().ToArray();
-            foreach (var check in checks)
-                check.Checked = !check.Checked;
+            var wasChecked = checks.Select(check => check.Checked).ToArray();
+            for (int i = 0; i < checks.Length; i++)
+                checks[i].Checked = !wasChecked[i];
             var ticked = checks.Select(check => check.Checked).ToArray();
             var choice = Descendants(settings).OfType<ComboBox>().FirstOrDefault();
             if (choice != null)
