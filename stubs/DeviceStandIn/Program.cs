@@ -185,7 +185,12 @@ internal sealed partial class Device
 
     public string Name { get; }
 
-    public byte PollingAddress { get; private set; }
+    /// <summary>The polling address, kept in the memory cell «Адрес HART» (area 1, 0x0002) as on a real device.</summary>
+    public byte PollingAddress
+    {
+        get => _memory[0x010002];
+        private set => _memory[0x010002] = value;
+    }
 
     /// <summary>The device status byte that follows the response code in every reply.</summary>
     public byte DeviceStatus { get; }

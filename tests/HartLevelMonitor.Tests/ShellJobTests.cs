@@ -37,6 +37,9 @@ public class ShellJobTests
         {
             Ui.Connect(form, pollingAddress: 0, scan: true);
             Assert.Contains("HART подключение установлено успешно", Ui.Log(form));
+            // The address box then shows the address the device answers at.
+            Assert.True(Ui.PumpUntil(() => Ui.Log(form).Contains("Адрес HART прочитан: 1")));
+            Assert.Equal(1, Ui.Find<ComboBox>(form, "comboBoxHartAddress").SelectedIndex);
         });
     }
 
@@ -115,13 +118,17 @@ public class ShellSettingsJobTests
         });
     }
 
-    [Fact]
-    public void WritesTheDeviceDateAndReadsItBack()
+    [Theory]
+    [InlineData(DeviceKind.UltraFlex1300, "UltraFlex1300")]
+    [InlineData(DeviceKind.Urm, "URM")]
+    public void WritesTheDeviceDateAndReadsItBack(DeviceKind kind, string standInDevice)
     {
-        using var standIn = StandIn.Start("UltraFlex1300");
-        WithMainWindow(DeviceKind.UltraFlex1300, form =>
+        using var standIn = StandIn.Start(standInDevice);
+        WithMainWindow(kind, form =>
         {
             Ui.Connect(form);
+            // The URM module fills the panel from its clock once connected.
+            Assert.True(Ui.PumpUntil(() => kind != DeviceKind.Urm || Ui.Find<TextBox>(form, "textBoxYear").Text != "XX", 30000));
             Ui.Find<TextBox>(form, "textBoxDay").Text = "24";
             Ui.Find<TextBox>(form, "textBoxMonth").Text = "12";
             Ui.Find<TextBox>(form, "textBoxYear").Text = "26";

@@ -3,6 +3,8 @@ using HartLevelMonitor.Core.Config;
 using HartLevelMonitor.UI.Controls;
 using HartLevelMonitor.UI.Forms;
 using HartLevelMonitor.UI.Helpers;
+using HartLevelMonitor.UI.Modules.Urm;
+using HartLevelMonitor.UI.Modules.Urm.Services;
 using HartLevelMonitor.UI.Services;
 using System.Globalization;
 
@@ -107,6 +109,16 @@ public partial class MainForm
         if (!CanUseDeviceDate("Чтение недоступно"))
             return;
 
+        if (IsHartPassport())
+        {
+            // URM: the date of the device clock, read with the passport.
+            var passport = await ((UrmDeviceModule)_deviceModule).DeviceData.ReadPassportAsync();
+            if (passport.Success)
+                SetDeviceDate(passport.Value!.DeviceTime);
+            AppendLog(passport.Success ? $"✅ Дата прибора: {textBoxDay.Text}.{textBoxMonth.Text}.{textBoxYear.Text}" : $"⚠️ Дата прибора не прочитана: {passport.Message}");
+            return;
+        }
+
         var day = await ReadDatePartAsync(_dayParameterNames);
         var month = await ReadDatePartAsync(_monthParameterNames);
         var year = await ReadDatePartAsync(_yearParameterNames);
@@ -133,6 +145,24 @@ public partial class MainForm
             || !DateTime.TryParseExact($"{day:00}.{month:00}.{2000 + year}", "dd.MM.yyyy", CultureInfo.InvariantCulture, DateTimeStyles.None, out _))
         {
             MessageBox.Show("Введите дату: день, месяц и две цифры года.", "Некорректная дата", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            return;
+        }
+
+        if (IsHartPassport())
+        {
+            // URM: the clock gets the panel's date and keeps its time of day.
+            var deviceData = ((UrmDeviceModule)_deviceModule).DeviceData;
+            var passport = await deviceData.ReadPassportAsync();
+            UrmOperationResult written = passport.Success
+                ? await deviceData.SetDeviceTimeAsync(new DateTime(2000 + year, month, day) + passport.Value!.DeviceTime.TimeOfDay)
+                : passport;
+            if (written is UrmOperationResult<DateTime> { Success: true } clock)
+            {
+                SetDeviceDate(clock.Value);
+                AppendLog($"✅ Дата прибора записана: {textBoxDay.Text}.{textBoxMonth.Text}.{textBoxYear.Text}");
+            }
+            else
+                AppendLog($"❌ Дата прибора не записана: {written.Message}");
             return;
         }
 

@@ -121,7 +121,7 @@ public sealed class UrmDeviceModule : IDeviceModule
     /// <summary>
     /// The device-data service gets no pause hook, unlike the services above.
     /// </summary>
-    private UrmDeviceDataService DeviceData => _deviceData ??= new UrmDeviceDataService(Tree);
+    public UrmDeviceDataService DeviceData => _deviceData ??= new UrmDeviceDataService(Tree);
     private UrmJournalRecorder JournalRecorder =>
         _journalRecorder ??= new UrmJournalRecorder(VariableReader, () => _commandService);
 
