@@ -224,40 +224,42 @@ public sealed class PrintingManager
     }
 }
 
+/// <summary>A collection that repaints its owner chart on each change.</summary>
 public class NotifyingCollection<T> : Collection<T>
 {
-    private readonly Control _owner;
+    internal NotifyingCollection(Control? owner) => Owner = owner;
 
-    internal NotifyingCollection(Control owner) => _owner = owner;
+    /// <summary>The chart; a series' points get it when the series joins the chart.</summary>
+    internal Control? Owner { get; set; }
 
     protected override void InsertItem(int index, T item)
     {
         base.InsertItem(index, item);
-        _owner.Invalidate();
+        Owner?.Invalidate();
     }
 
     protected override void RemoveItem(int index)
     {
         base.RemoveItem(index);
-        _owner.Invalidate();
+        Owner?.Invalidate();
     }
 
     protected override void ClearItems()
     {
         base.ClearItems();
-        _owner.Invalidate();
+        Owner?.Invalidate();
     }
 }
 
 public sealed class ChartAreaCollection : NotifyingCollection<ChartArea>
 {
-    private readonly Control _owner;
-
-    internal ChartAreaCollection(Control owner) : base(owner) => _owner = owner;
+    internal ChartAreaCollection(Control owner) : base(owner)
+    {
+    }
 
     protected override void InsertItem(int index, ChartArea item)
     {
-        item.Owner = _owner;
+        item.Owner = Owner;
         base.InsertItem(index, item);
     }
 }
@@ -266,6 +268,12 @@ public sealed class SeriesCollection : NotifyingCollection<Series>
 {
     internal SeriesCollection(Control owner) : base(owner)
     {
+    }
+
+    protected override void InsertItem(int index, Series item)
+    {
+        item.Points.Owner = Owner;
+        base.InsertItem(index, item);
     }
 
     public Series this[string name] => this.First(series => series.Name == name);
@@ -482,8 +490,12 @@ public class DataPointCustomProperties
     public Color BorderColor { get; set; }
 }
 
-public class DataPointCollection : Collection<DataPoint>
+public class DataPointCollection : NotifyingCollection<DataPoint>
 {
+    internal DataPointCollection() : base(null)
+    {
+    }
+
     /// <summary>Adds a point and returns its index.</summary>
     public int AddXY(double x, double y)
     {
