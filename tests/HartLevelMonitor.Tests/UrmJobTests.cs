@@ -1,8 +1,10 @@
 using System.Globalization;
+using System.IO;
 using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Windows.Forms.DataVisualization.Charting;
 using HartLevelMonitor.Core.Devices;
+using HartLevelMonitor.Core.Devices.Urm;
 using HartLevelMonitor.UI.Modules.Urm.Controls;
 using HartLevelMonitor.UI.Shell;
 using Xunit;
@@ -236,10 +238,26 @@ public class UrmJobTests
             Show(page);
             Click(page, "Считать");
             Assert.True(Ui.PumpUntil(() => Ui.Log(form).Contains("Токовая петля: коэффициенты прочитаны."), 30000));
+            // The measured currents at 4, 8, 12 and 20 mA, then a and b.
+            var boxes = Descendants(page).OfType<TextBox>().ToArray();
+            boxes[0].Text = "4.10";
+            boxes[3].Text = "19.90";
             Click(page, "Рассчитать");
             Assert.Contains("Токовая петля: коэффициенты рассчитаны.", Ui.Log(form));
+            double a = Number(boxes[4].Text), b = Number(boxes[5].Text);
             Click(page, "Применить");
             Assert.True(Ui.PumpUntil(() => Ui.Log(form).Contains("Токовая петля: коэффициенты записаны."), 30000));
+            boxes[4].Text = boxes[5].Text = "";
+            int reads = Regex.Matches(Ui.Log(form), "коэффициенты прочитаны").Count;
+            Click(page, "Считать");
+            Assert.True(Ui.PumpUntil(() => Regex.Matches(Ui.Log(form), "коэффициенты прочитаны").Count > reads, 30000));
+            // The device word holds b in the device's own measure: the shown b is a thousand times it.
+            var reply = File.ReadLines("/tmp/hart-standin/standin.log").Last(line => line.StartsWith("stand-in: 128 02-06-2A ->"));
+            var word = BitConverter.ToUInt32(reply.Substring(reply.IndexOf("-> ") + 3).Split('-').Skip(4).Select(hex => Convert.ToByte(hex, 16)).ToArray(), 0);
+            Assert.InRange(UrmCurrentLoopCalibrationRules.Unpack(word).B * UrmCurrentLoopCalibrationRules.OffsetDisplayScale - b, -1000 / 256d, 1000 / 256d);
+            // «Считать» shows what «Рассчитать» showed, to the device's resolution.
+            Assert.InRange(Number(boxes[4].Text) - a, -0.0001, 0.0001);
+            Assert.InRange(Number(boxes[5].Text) - b, -1000 / 256d, 1000 / 256d);
             Assert.True(Ui.PumpUntil(() => Descendants(page).OfType<Button>().Single(b => b.Text == "Сбросить").Enabled, 30000));
             Click(page, "Сбросить");
             Assert.True(Ui.PumpUntil(() => Ui.Log(form).Contains("Токовая петля: коэффициенты сброшены."), 30000));

@@ -10,7 +10,8 @@ public static class UrmCurrentLoopCalibrationRules
 
     const double GainScale = 32768d;
     const double OffsetScale = 256d;
-    const double OffsetDisplayScale = 1000d;
+    /// <summary>b is shown in this many times the device's measure.</summary>
+    public const double OffsetDisplayScale = 1000d;
 
     /// <summary>Коэффициенты из слова прибора: младшие 16 бит — a, старшие — b.</summary>
     public static UrmCurrentLoopCalibration Unpack(uint raw)

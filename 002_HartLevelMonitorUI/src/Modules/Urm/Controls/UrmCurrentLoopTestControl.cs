@@ -213,8 +213,8 @@ namespace HartLevelMonitor.UI.Modules.Urm.Controls
 
             // The values come from the text boxes. Apply therefore writes what is shown, including
             // manual edits, at the displayed precision rather than the full doubles from
-            // Calculate.
-            var calibration = new UrmCurrentLoopCalibration(a, b);
+            // Calculate; b is taken back from the display measure to the device's.
+            var calibration = new UrmCurrentLoopCalibration(a, (float)(b / UrmCurrentLoopCalibrationRules.OffsetDisplayScale));
             // The range check runs before the confirmation, so the user is never asked about
             // values that will be refused.
             string? rejection = calibration.RejectReason();
@@ -287,7 +287,7 @@ namespace HartLevelMonitor.UI.Modules.Urm.Controls
         private void ShowCoefficients(UrmCurrentLoopCalibration calibration)
         {
             ShowValue(_aBox, calibration.A.ToString("0.0000", CultureInfo.CurrentCulture));
-            ShowValue(_bBox, calibration.B.ToString("0.000", CultureInfo.CurrentCulture));
+            ShowValue(_bBox, (calibration.B * UrmCurrentLoopCalibrationRules.OffsetDisplayScale).ToString("0.000", CultureInfo.CurrentCulture));
         }
 
         // ---- Вёрстка ----------------------------------------------------------
