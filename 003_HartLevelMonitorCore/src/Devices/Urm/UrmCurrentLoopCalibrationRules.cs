@@ -10,7 +10,7 @@ public static class UrmCurrentLoopCalibrationRules
 
     const double GainScale = 32768d;
     const double OffsetScale = 256d;
-    /// <summary>b is shown in this many times the device's measure.</summary>
+    /// <summary>b on the screen is b in the device's measure times this factor.</summary>
     public const double OffsetDisplayScale = 1000d;
 
     /// <summary>Коэффициенты из слова прибора: младшие 16 бит — a, старшие — b.</summary>
