@@ -610,6 +610,8 @@ namespace HartLevelMonitor
             {
                 comboBoxComPorts.Items.AddRange(ports);
                 comboBoxComPorts.SelectedIndex = 0;
+                comboBoxComPorts.Enabled = _hartDriver?.IsConnected != true;
+                buttonConnect.Enabled = true;
             }
             else
             {
@@ -687,9 +689,18 @@ namespace HartLevelMonitor
                             }
 
                             // Identity is validated before the module is told it is connected; if
-                            // it throws, the outer catch reports a connection error and the later
-                            // steps are skipped.
-                            _deviceModule.ValidateDeviceIdentity(_deviceAddress);
+                            // it throws, the port is closed, the outer catch reports a connection
+                            // error and the later steps are skipped.
+                            try
+                            {
+                                _deviceModule.ValidateDeviceIdentity(_deviceAddress);
+                            }
+                            catch
+                            {
+                                _hartDriver.Disconnect();
+                                _deviceAddress = null;
+                                throw;
+                            }
                             _deviceModule.OnConnected(_hartDriver, _deviceAddress);
 
                             // Успешное подключение
