@@ -471,7 +471,7 @@ namespace HartLevelMonitor.UI.Helpers
             // The format is applied only to float, with invariant culture. For example, 1.5f with
             // "F2" gives "1.50". Any other type uses ToString() in the current culture, and null
             // gives "".
-            if (value is float f && !string.IsNullOrEmpty(format))
+            if (value is float f)
             {
                 return f.ToString(format, System.Globalization.CultureInfo.InvariantCulture);
             }
