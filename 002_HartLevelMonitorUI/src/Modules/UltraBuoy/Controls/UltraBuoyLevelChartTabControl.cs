@@ -129,8 +129,8 @@ public sealed class UltraBuoyLevelChartTabControl : UserControl
         ChartArea area = _chart.ChartAreas[0];
         // Zoom is reset before the range changes, so a view zoomed under the previous mode does
         // not stay over the new scale.
-        area.AxisX.ScaleView.ZoomReset();
-        area.AxisY.ScaleView.ZoomReset();
+        area.AxisX.ScaleView.ZoomReset(0);
+        area.AxisY.ScaleView.ZoomReset(0);
 
         string mode = _settings.MeasurementMode;
         string unit = UnitFor(mode);
