@@ -1151,6 +1151,7 @@ namespace HartLevelMonitor.UI.Modules.UltraFlex1300.Controls
             ParameterFieldHelper.AddRangeHintTooltip(toolTip, definition.RangeHint ?? string.Empty, label, valueControl);
 
             WriteButtons.Add(writeButton);
+            _commandOnlyWriteButtons.Add(writeButton);
             // The trim command has no value to read first, so its write button is unlocked as soon
             // as it is created.
             UnlockWriteButton(writeButton);
