@@ -1259,7 +1259,7 @@ namespace HartLevelMonitor.UI.Modules.UltraFlex1300.Controls
             {
                 // The field order matches the header written for new files.
                 _csvWriter.WriteLine(
-                    $"{timestamp:yyyy-MM-dd HH:mm:ss.fff};{elapsedSec:F1};" +
+                    $"{timestamp:yyyy-MM-dd HH:mm:ss.fff};{elapsedSec.ToString("F1", System.Globalization.CultureInfo.InvariantCulture)};" +
                     $"{param1Code};{param1Name};{param1Val};" +
                     $"{param2Code};{param2Name};{param2Val}");
             }
