@@ -309,6 +309,22 @@ public class UltraFlexJobTests
             Ui.PumpUntil(() => write.Enabled);
             write.PerformClick();
             Assert.True(Ui.PumpUntil(() => Ui.Log(form).Contains("Все 10 точек таблицы записаны")));
+
+            // Geometry is typed in the display unit (mm) and reaches the device in its own (m); a
+            // read shows the device's unit again.
+            Descendants(Descendants(form).OfType<BasicSettingsTabControl>().Single()).OfType<ComboBox>()
+                .Single(c => c.Items.Contains("мм")).SelectedItem = "мм";
+            ((ComboBox)Row(volume, "Тип резервуара:")[1]).SelectedIndex = 1;
+            var height = (TextBox)Row(volume, "Высота резервуара:")[1];
+            height.Text = "2000";
+            ((TextBox)Row(volume, "Диаметр резервуара:")[1]).Text = "1000";
+            Ui.PumpUntil(() => write.Enabled);
+            write.PerformClick();
+            Assert.True(Ui.PumpUntil(() => Ui.Log(form).Contains("Height=2.000, Diameter=1.000 записаны")));
+            height.Text = "";
+            Ui.PumpUntil(() => read.Enabled);
+            read.PerformClick();
+            Assert.True(Ui.PumpUntil(() => height.Text == "2.000"));
         });
     }
 

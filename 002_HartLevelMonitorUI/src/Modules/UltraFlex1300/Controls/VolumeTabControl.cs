@@ -172,11 +172,8 @@ namespace HartLevelMonitor.UI.Modules.UltraFlex1300.Controls
         /// </summary>
         public void UpdateLengthUnitDisplay()
         {
-            // Without a unit callback, labels and text boxes are left untouched. Geometry then
-            // shows only what the user typed.
-            if (_getCurrentLengthUnit == null) return;
-
-            var currentUnit = _getCurrentLengthUnit();
+            // Without a unit callback, geometry is shown in meters.
+            var currentUnit = _getCurrentLengthUnit?.Invoke() ?? Helpers.LengthUnitConverter.LengthUnit.Meters;
             var unitString = Helpers.LengthUnitConverter.GetUnitString(currentUnit);
 
             if (_tankHeightUnitLabel != null) _tankHeightUnitLabel.Text = unitString;
@@ -558,15 +555,15 @@ namespace HartLevelMonitor.UI.Modules.UltraFlex1300.Controls
                 System.Globalization.NumberStyles.Float,
                 System.Globalization.CultureInfo.InvariantCulture, out float value))
             {
-                if (columnName == "Level" && _getCurrentLengthUnit != null)
+                if (columnName == "Level")
                 {
                     _levelValuesInMeters[e.RowIndex] = Helpers.LengthUnitConverter.ConvertToMeters(
-                        value, _getCurrentLengthUnit());
+                        value, _getCurrentLengthUnit?.Invoke() ?? Helpers.LengthUnitConverter.LengthUnit.Meters);
                 }
-                else if (columnName == "Volume" && _getCurrentVolumeUnit != null)
+                else if (columnName == "Volume")
                 {
                     _volumeValuesInCubicMeters[e.RowIndex] = Helpers.VolumeUnitConverter.ConvertToCubicMeters(
-                        value, _getCurrentVolumeUnit());
+                        value, _getCurrentVolumeUnit?.Invoke() ?? Helpers.VolumeUnitConverter.VolumeUnit.CubicMeters);
                 }
             }
 
@@ -1145,11 +1142,13 @@ namespace HartLevelMonitor.UI.Modules.UltraFlex1300.Controls
                     ? Helpers.LengthUnitConverter.GetUnitByCode(levelUnitsCode)
                     : Helpers.LengthUnitConverter.LengthUnit.Meters;
 
+            var displayUnit = _getCurrentLengthUnit?.Invoke() ?? Helpers.LengthUnitConverter.LengthUnit.Meters;
+
             float heightInDevUnits = 0f;
             float diameterInDevUnits = 0f;
 
-            // For types 1–6 the text-box numbers are sent as they are, tagged with levelUnitsCode.
-            // The meter copies are recomputed from that same unit so later displays stay
+            // For types 1–6 the text-box numbers are in the display unit. They are stored in
+            // meters and sent converted to the unit of levelUnitsCode, so later displays stay
             // consistent with what was written.
             if (tankType >= 1 && tankType <= 6)
             {
@@ -1167,8 +1166,8 @@ namespace HartLevelMonitor.UI.Modules.UltraFlex1300.Controls
                     // A sphere has no height field, so 0 is sent for height and only the diameter
                     // text is parsed.
                     heightInDevUnits = 0f;
-                    diameterInDevUnits = d;
-                    _tankDiameterInMeters = Helpers.LengthUnitConverter.ConvertToMeters(d, currentUnit);
+                    _tankDiameterInMeters = Helpers.LengthUnitConverter.ConvertToMeters(d, displayUnit);
+                    diameterInDevUnits = Helpers.LengthUnitConverter.ConvertFromMeters(_tankDiameterInMeters.Value, currentUnit);
                 }
                 else if (_tankHeightTextBox != null && _tankDiameterTextBox != null)
                 {
@@ -1183,10 +1182,10 @@ namespace HartLevelMonitor.UI.Modules.UltraFlex1300.Controls
 
                     // Both fields must parse. One bad value stops the write before anything is
                     // sent.
-                    heightInDevUnits = h;
-                    diameterInDevUnits = dVal;
-                    _tankHeightInMeters = Helpers.LengthUnitConverter.ConvertToMeters(h, currentUnit);
-                    _tankDiameterInMeters = Helpers.LengthUnitConverter.ConvertToMeters(dVal, currentUnit);
+                    _tankHeightInMeters = Helpers.LengthUnitConverter.ConvertToMeters(h, displayUnit);
+                    _tankDiameterInMeters = Helpers.LengthUnitConverter.ConvertToMeters(dVal, displayUnit);
+                    heightInDevUnits = Helpers.LengthUnitConverter.ConvertFromMeters(_tankHeightInMeters.Value, currentUnit);
+                    diameterInDevUnits = Helpers.LengthUnitConverter.ConvertFromMeters(_tankDiameterInMeters.Value, currentUnit);
                 }
             }
             else
