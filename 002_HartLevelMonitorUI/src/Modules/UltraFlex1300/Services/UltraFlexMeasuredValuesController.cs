@@ -98,7 +98,7 @@ public sealed class UltraFlexMeasuredValuesController
                 // The Tag marks the change as programmatic. It is cleared through BeginInvoke so
                 // that handlers raised by this Text assignment still see the mark.
                 textBox.Tag = "ProgrammaticChange";
-                textBox.Text = LengthUnitConverter.ConvertFromMeters(valueInMeters, _getLengthUnit()).ToString("F3", CultureInfo.InvariantCulture);
+                textBox.Text = LengthUnitConverter.ConvertFromMeters(valueInMeters, _getLengthUnit()).ToString("F3", CultureInfo.CurrentCulture);
                 textBox.BeginInvoke(() => textBox.Tag = null);
             }
         }
