@@ -66,9 +66,9 @@ public sealed class HartExtendedDeviceInfoService
 			// For example, with manufacturer 0x26, type 0x05 and tail 01 02 03, this gives
 			// "26-05-010203". Replies of 9 to 11 bytes show the whole reply as hex instead.
 			var idTail = r0.Data.Length >= 12
-				? new[] { r0.Data[^3], r0.Data[^2], r0.Data[^1] }
+				? new[] { r0.Data[9], r0.Data[10], r0.Data[11] }
 				: Array.Empty<byte>();
-			// Unique ID = последние 3 байта
+			// Unique ID = байты 9–11
 			snap = snap with
 			{
 				ManufacturerIdHex = $"0x{mfr:X2}",
