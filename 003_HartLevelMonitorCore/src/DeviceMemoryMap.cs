@@ -766,11 +766,12 @@ namespace HartLevelMonitor.Core
                             float floatValue = BitConverter.ToSingle(RawValue, 0);
                             
                             // Проверяем на валидность float - если слишком большое или невалидное значение, пробуем обратный порядок
-                            if ((float.IsNaN(floatValue) || float.IsInfinity(floatValue) || Math.Abs(floatValue) > 1e8f))
+                            if ((float.IsNaN(floatValue) || float.IsInfinity(floatValue) || Math.Abs(floatValue) > 1e8f ||
+                                 (floatValue != 0 && (BitConverter.ToInt32(RawValue, 0) & 0x7F800000) == 0)))
                             {
                                 // The four bytes are reversed and read again only when the first
-                                // reading is NaN, infinity or above 1e8 in magnitude. Any other
-                                // value, however small, is shown in host order.
+                                // reading is NaN, infinity, above 1e8 in magnitude or a nonzero
+                                // subnormal. Any other value is shown in host order.
                                 var reversedBytes = new byte[4];
                                 Array.Copy(RawValue, 0, reversedBytes, 0, 4);
                                 Array.Reverse(reversedBytes);

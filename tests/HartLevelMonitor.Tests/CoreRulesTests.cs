@@ -50,6 +50,7 @@ public class CoreRulesTests
     {
         Assert.Equal("300", new DeviceMemoryParameter { Type = "word", RawValue = new byte[] { 0x01, 0x2C } }.GetFormattedValue());
         Assert.Equal(21.75f.ToString("F6"), new DeviceMemoryParameter { Type = "float", RawValue = new byte[] { 0, 0, 0xAE, 0x41 } }.GetFormattedValue());
+        Assert.Equal(21.75f.ToString("F6"), new DeviceMemoryParameter { Type = "float", RawValue = new byte[] { 0x41, 0xAE, 0, 0 } }.GetFormattedValue());
         Assert.Equal("AB", new DeviceMemoryParameter { Type = "text12", RawValue = new byte[] { 0x41, 0x01, 0x42, 0x00, 0x43 } }.GetFormattedValue());
         Assert.Equal("-1", new DeviceMemoryParameter { Type = "sbyte", RawValue = new byte[] { 0xFF } }.GetFormattedValue());
         Assert.Equal("01 AB", new DeviceMemoryParameter { Type = "blob", RawValue = new byte[] { 0x01, 0xAB } }.GetFormattedValue());
