@@ -26,9 +26,13 @@ namespace HartLevelMonitor.Core
             // Для основного мастера с длинным адресом добавляем адрес
             if (StartDelimiter == 0x82) // Primary master with long address
             {
-                // Only delimiter 0x82 writes the five address bytes; any other delimiter goes out
-                // with no address field.
+                // Only delimiter 0x82 writes the five address bytes; a short-frame delimiter writes
+                // the one-byte polling address from Address[0].
                 bytes.AddRange(Address);
+            }
+            else if ((StartDelimiter & 0x80) == 0)
+            {
+                bytes.Add(Address[0]);
             }
             
             bytes.Add(Command);
@@ -75,6 +79,10 @@ namespace HartLevelMonitor.Core
                 // Array.Copy throws ArgumentException if fewer than five bytes remain.
                 Array.Copy(data, index, packet.Address, 0, 5);
                 index += 5;
+            }
+            else
+            {
+                packet.Address[0] = data[index++];
             }
 
             packet.Command = data[index++];
