@@ -201,8 +201,8 @@ public sealed class UrmFlowChartTabControl : BaseTabControl
         _startUtc = null;
 
         // Zoom is reset too, so a fresh curve is not hidden outside an old zoom window.
-        _chart.ChartAreas[0].AxisX.ScaleView.ZoomReset();
-        _chart.ChartAreas[0].AxisY.ScaleView.ZoomReset();
+        _chart.ChartAreas[0].AxisX.ScaleView.ZoomReset(0);
+        _chart.ChartAreas[0].AxisY.ScaleView.ZoomReset(0);
     }
 
     private void RefreshToolbarState()
