@@ -378,8 +378,8 @@ namespace HartLevelMonitor.UI.Modules.UltraFlex1300.Services
                             return (ushort)((rawValue[0] << 8) | rawValue[1]);
                         break;
 
-                    // BitConverter uses machine byte order. NaN, infinity or a magnitude above 1e8
-                    // triggers a retry with the bytes reversed.
+                    // BitConverter uses machine byte order. NaN, infinity, a magnitude above 1e8 or
+                    // a nonzero subnormal triggers a retry with the bytes reversed.
                     case "float":
                         if (rawValue.Length >= 4)
                         {
@@ -389,7 +389,8 @@ namespace HartLevelMonitor.UI.Modules.UltraFlex1300.Services
                             // Если значение выглядит некорректно (NaN, Infinity или слишком большое), 
                             // пробуем обратный порядок байт (Big-Endian)
                             if (float.IsNaN(floatValue) || float.IsInfinity(floatValue) || 
-                                Math.Abs(floatValue) > 100000000f)
+                                Math.Abs(floatValue) > 100000000f ||
+                                (floatValue != 0 && (BitConverter.ToInt32(rawValue, 0) & 0x7F800000) == 0))
                             {
                                 var reversedBytes = new byte[4];
                                 Array.Copy(rawValue, 0, reversedBytes, 0, 4);
