@@ -844,9 +844,11 @@ namespace HartLevelMonitor.Drivers
                 // Проверяем тип адресации (расширенный адрес 5 байт)
                 byte deviceAddressByte = data[index - 1];
                 // The high bit of the delimiter byte, as in 0x82 and 0x86, marks a five-byte
-                // address.
+                // address; a short frame has a one-byte polling address.
                 if ((deviceAddressByte & HartManufacturerIdMask) != 0)
                     index += HartDeviceAddressLength;
+                else
+                    index++;
 
                 // Проверяем команду и длину данных
                 if (index >= data.Length - 2)
