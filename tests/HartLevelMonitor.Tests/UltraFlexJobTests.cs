@@ -341,8 +341,8 @@ public class UltraFlexJobTests
             readAll.PerformClick();
             Assert.True(Ui.PumpUntil(() => grid.Rows.Count > 100 && readAll.Enabled, 60000));
 
-            foreach (DataGridViewRow other in grid.Rows)
-                other.Cells["Selected"].Value = false;
+            // Filling the grid checks no row, so the write below sends only the row checked here.
+            Assert.DoesNotContain(grid.Rows.Cast<DataGridViewRow>(), r => r.Cells["Selected"].Value is true);
             var row = grid.Rows.Cast<DataGridViewRow>().Single(r => (string)r.Cells["Name"].Value == "Время демпфирования");
             row.Cells["Selected"].Value = true;
             row.Cells["Value"].Value = "2.5";

@@ -1168,10 +1168,11 @@ namespace HartLevelMonitor.UI.Modules.UltraFlex1300.Controls
                     var responseCode = param.ResponseCode == 0 ? "OK" : $"0x{param.ResponseCode:X2}";
 
                     var row = _dataGridView.Rows[i];
-                    row.Cells["Selected"].Value = false;
                     row.Cells["Number"].Value = i.ToString();
                     row.Cells["Name"].Value = param.Name ?? "";
                     row.Cells["Value"].Value = param.GetFormattedValue() ?? "";
+                    // After Value, whose change handler checks the row for writing.
+                    row.Cells["Selected"].Value = false;
                     row.Cells["Units"].Value = param.Units ?? "";
                     row.Cells["Type"].Value = param.Type ?? "";
                     row.Cells["Min"].Value = param.Min ?? "";
