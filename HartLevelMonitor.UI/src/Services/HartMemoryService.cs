@@ -104,7 +104,7 @@ namespace HartLevelMonitor.UI.Services
                 Array.Copy(valueBytes, 0, commandData, 4, valueBytes.Length);
 
                 var response = await _hartDriver.SendCommandAsync(
-                    HartCommand.ReadWriteDeviceMemory,
+                    HartCommand.WriteDeviceMemory,
                     _deviceAddress,
                     commandData,
                     3000);
