@@ -50,6 +50,20 @@ public class UrmRulesTests
     }
 
     [Fact]
+    public async Task DisposeDuringASessionClosesTheSessionWaitingBehindIt()
+    {
+        var reply = new TaskCompletionSource<UrmCommandResult>();
+        var client = new UrmSpecialProtocolClient((_, _) => reply.Task);
+        var running = client.ExecuteAsync([2, 0]);
+        var waiting = client.ExecuteAsync([2, 0]);
+        client.Dispose();
+        reply.SetResult(UrmCommandResult.Fail("нет ответа"));
+        Assert.Equal("нет ответа", (await running).Message);
+        Assert.Same(waiting, await Task.WhenAny(waiting, Task.Delay(5000)));
+        Assert.Equal("Сессия спецпротокола закрыта.", (await waiting).Message);
+    }
+
+    [Fact]
     public void LengthsScaleByTheirUnitCodes()
     {
         // PV in metres (45) comes as millimetres; centimetres (48) too.

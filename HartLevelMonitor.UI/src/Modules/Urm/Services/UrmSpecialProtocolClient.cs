@@ -436,14 +436,16 @@ public sealed class UrmSpecialProtocolClient : IDisposable
         UrmSpecialProtocolResult.Fail(TransportFailureCode, "Сессия спецпротокола закрыта.");
 
     /// <summary>
-    /// The flag is set first so that later callers return a closed session. A session already
-    /// running catches the ObjectDisposedException from Release.
+    /// The flag is set first so that later callers return a closed session. While a session
+    /// runs the semaphore is left undisposed: its Release lets a waiting caller in to find the
+    /// session closed.
     /// </summary>
     public void Dispose()
     {
         if (_disposed)
             return;
         _disposed = true;
-        _session.Dispose();
+        if (_session.Wait(0))
+            _session.Dispose();
     }
 }
